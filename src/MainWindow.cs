@@ -26,7 +26,6 @@ using Microsoft.Playwright;
 using DataGridLength = Avalonia.Controls.DataGridLength;
 using DataGridEditingUnit = Avalonia.Controls.DataGridEditingUnit;
 using DataGridSelectionMode = Avalonia.Controls.DataGridSelectionMode;
-using RequestOptions = ALLANIX.SEO.Crawler.Models.RequestOptions;
 
 namespace ALLANIX.SEO.Crawler;
 

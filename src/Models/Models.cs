@@ -8,6 +8,8 @@ namespace ALLANIX.SEO.Crawler.Models;
 /// </summary>
 public sealed record LinkRecord(string SourceUrl, string TargetUrl, string AnchorText, bool IsInternal, string Rel = "");
 
+public sealed record HreflangRecord(string SourceUrl, string Language, string TargetUrl);
+
 /// <summary>
 /// Width, Height and Loading keep the raw attribute text, so missing or non-numeric values can be
 /// reported as they are.
