@@ -10,13 +10,8 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using ALLANIX.SEO.Crawler.Data;
 using ALLANIX.SEO.Crawler.Models;
 using ALLANIX.SEO.Crawler.Services;
-using ALLANIX.SEO.Crawler.Services.Accessibility;
-using ALLANIX.SEO.Crawler.Services.Analytics;
-using ALLANIX.SEO.Crawler.Services.Search;
-using ALLANIX.SEO.Crawler.Services.Technology;
 
 namespace ALLANIX.SEO.Crawler;
 

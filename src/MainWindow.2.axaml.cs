@@ -77,6 +77,7 @@ public partial class MainWindow : Window
     private string _loadedSessionStatus = string.Empty;
     private Dictionary<string, string> _loadedSessionMetadata = new(StringComparer.OrdinalIgnoreCase);
     private readonly Stopwatch _startupWatch = Stopwatch.StartNew();
+    private bool _googleCredentialsConfigured;
     public MainWindow()
     {
         InitializeComponent();
@@ -197,6 +198,44 @@ public partial class MainWindow : Window
             if (_backgroundScheduledProjectId is long projectId)
                 await RunBackgroundScheduledProjectAsync(projectId);
         }, DispatcherPriority.Background);
+    }
+
+    /// <summary>
+    /// Nothing saves a layout between runs, so the layout restored is the one MainWindow.axaml
+    /// declares, shrunk to the working area of the screen the window opens on. A background
+    /// scheduled run keeps its minimised window as it is.
+    /// </summary>
+    private void LoadWindowLayout()
+    {
+        if (_backgroundScheduledProjectId is not null || Screens.ScreenFromWindow(this) is not { } screen) return;
+        var area = screen.WorkingArea.Size.ToSize(screen.Scaling);
+        Width = Math.Min(Width, area.Width);
+        Height = Math.Min(Height, area.Height);
+    }
+
+    /// <summary>
+    /// The start-up steps after the window opens: projects and the active project's dashboard
+    /// (detail views load when their tab opens), the last interrupted crawl session, then the tab
+    /// lazy-loading and the crawl scheduler. A background scheduled run starts its own crawl right
+    /// after, so the scheduler timer is left off there to avoid running the same schedule twice.
+    /// </summary>
+    private async Task LoadProjectsAsync()
+    {
+        await InitializeProjectIntelligenceAsync(loadHeavyIntelligence: false);
+        await DetectLatestResumableSessionAsync();
+        _windowOpened = true;
+        if (_backgroundScheduledProjectId is null)
+            await InitializeCrawlSchedulerAsync();
+    }
+
+    /// <summary>
+    /// Shown when Google is not connected yet: opens the Google tab, where the OAuth client is
+    /// imported and the account connected.
+    /// </summary>
+    private void ShowOnboardingAfterValidation()
+    {
+        MainTabs.SelectedItem = GoogleTab;
+        StatusText.Text = "Connectez Google dans l'onglet Google pour importer Search Console, GA4 et PageSpeed.";
     }
 
     public void ConfigureBackgroundScheduledRun(long projectId)

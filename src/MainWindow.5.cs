@@ -15,7 +15,6 @@ using Avalonia.Threading;
 using AngleSharp.Dom;
 using ALLANIX.SEO.Crawler.Models;
 using ALLANIX.SEO.Crawler.Services;
-using ALLANIX.SEO.Crawler.Services.Auth;
 
 #pragma warning disable CS0414
 
@@ -23,6 +22,14 @@ namespace ALLANIX.SEO.Crawler;
 
 public partial class MainWindow : Window
 {
+    /// <summary>
+    /// The URL set CollectUrls and AddUrl add to.
+    /// </summary>
+    private struct bd
+    {
+        public HashSet<string> urls;
+    }
+
     private void AddCommandItem(string priority, string category, string title, string impact, int count)
     {
         // Zero or negative counts add nothing, so the list only holds items that affect at least

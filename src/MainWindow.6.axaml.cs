@@ -223,18 +223,18 @@ public partial class MainWindow : Window
             var summary = analyzed.Summary;
             // The import id exists only once the store has saved the run. It is written onto the
             // summary before the items copy it, so every item carries the saved id.
-            long importId = await _projectStore.SaveKeywordIntelligenceAsync(analyzed.Summary, analyzed.Items);
+            long importId = await _projectStore.SaveKeywordIntelligenceAsync(analyzed.Summary, analyzed.Opportunities);
             summary.ImportId = importId;
             _keywordIntelligenceSummary = analyzed.Summary;
             _keywordOpportunities.Clear();
-            foreach (var item in analyzed.Items) { item.ImportId = analyzed.Summary.ImportId; _keywordOpportunities.Add(item); }
+            foreach (var item in analyzed.Opportunities) { item.ImportId = analyzed.Summary.ImportId; _keywordOpportunities.Add(item); }
             await _projectStore.SaveIntegrationSettingAsync(_activeProject.Id, "KeywordIntelligence", "Provider", "ALLANIX Free / GSC + Native SERP");
             await _projectStore.SaveIntegrationSettingAsync(_activeProject.Id, "KeywordIntelligence", "Location", location);
             await _projectStore.SaveIntegrationSettingAsync(_activeProject.Id, "KeywordIntelligence", "Language", language);
             RefreshKeywordIntelligenceUi();
             // The dashboard reload runs after the summary and items are saved, so it reads the new
             // import.
-            await LoadProjectDashboardAsync(_activeProject, selectFirstOpportunity: true);
+            await LoadProjectDashboardAsync(_activeProject, loadHeavyIntelligence: true);
             KeywordStatusText.Text = $"Analyse terminée · {metrics.Count:N0} mot(s)-clé(s) · {_gscOpportunities.Sum(x => x.Impressions):N0} impressions GSC observées · {analyzed.Summary.OpportunityCount:N0} opportunité(s) · SERP native {analyzed.Summary.LiveSerpCheckedCount:N0}.";
         }
         catch (Exception ex)
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
                 _rankTrackingSummary = summary;
                 _rankTrackingItems.Clear(); foreach (var item in items) _rankTrackingItems.Add(item);
                 RefreshRankTrackingUi();
-                await LoadProjectDashboardAsync(_activeProject, selectFirstOpportunity: true);
+                await LoadProjectDashboardAsync(_activeProject, loadHeavyIntelligence: true);
                 RankStatusText.Text = $"Contrôle gratuit terminé · {summary.KeywordCount} mots-clés · Top 10 {summary.Top10Count} · hausses {summary.ImprovedCount} · baisses {summary.DeclinedCount} · volatilité {summary.VolatilityScore:0}/100.";
             }
         }

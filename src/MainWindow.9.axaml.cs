@@ -7,7 +7,6 @@ using System.Runtime;
 using System.Runtime.CompilerServices;
 using ALLANIX.SEO.Crawler.Models;
 using ALLANIX.SEO.Crawler.Services;
-using ALLANIX.SEO.Crawler.Services.BacklinkProviders;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net.Http;

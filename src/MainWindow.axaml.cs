@@ -5,7 +5,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ALLANIX.SEO.Crawler.Models;
 using ALLANIX.SEO.Crawler.Services;
-using ALLANIX.SEO.Crawler.ViewModels;
 using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Threading;
