@@ -162,14 +162,14 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(AppConfiguration.GetSetting("GOOGLE_CLIENT_ID"))
             && string.IsNullOrWhiteSpace(AppConfiguration.GetSetting("GOOGLE_CLIENT_SECRET")))
             _googleCredentialsConfigured = true;
-        else if (await GoogleDesktopAuthService.HasStoredCredentialsAsync(AppConfiguration.GetSetting("GOOGLE_ACCOUNT"))
+        else if (await GoogleOAuthService.HasStoredCredentialsAsync(AppConfiguration.GetSetting("GOOGLE_ACCOUNT"))
             && string.Equals(AppConfiguration.GetSetting("GOOGLE_ACCOUNT"), "legacy.account@mail.example", StringComparison.OrdinalIgnoreCase))
         {
             _googleCredentialsConfigured = true;
             AppConfiguration.SetSetting("GOOGLE_ACCOUNT", "seo.account@mail.example");
         }
         else
-            _googleCredentialsConfigured = await GoogleDesktopAuthService.HasStoredCredentialsAsync(
+            _googleCredentialsConfigured = await GoogleOAuthService.HasStoredCredentialsAsync(
                 AppConfiguration.GetSetting("GOOGLE_ACCOUNT"));
         RefreshGoogleConnectionStatus();
         WriteStartupTiming("MainWindow ouverte");

@@ -10,8 +10,6 @@ using ALLANIX.SEO.Crawler.Services;
 using ClosedXML.Excel;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Services;
-using Google.Apis.Webmasters.v3;
-using Google.Apis.Webmasters.v3.Data;
 using Microsoft.Playwright;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -186,6 +184,13 @@ public partial class MainWindow
             GscPeriodComparisonText.Text = "Comparaison GSC impossible : " + ex.Message;
         }
     }
+
+    /// <summary>
+    /// The Search Console client needs only the signed-in credential; a missing one fails the
+    /// comparison with its message.
+    /// </summary>
+    private static UserCredential CreateConfiguredWebmastersService(UserCredential? credential)
+        => credential ?? throw new InvalidOperationException("Google n'est pas connecté.");
 
     private async void RunAllanixDiagnosticButton_OnClick(object? sender, RoutedEventArgs e)
     {

@@ -119,14 +119,14 @@ public partial class MainWindow
     private async Task EnsureProductIntelligenceLoadedAsync()
     {
         // Unlike the foundation load, this one runs even without a current snapshot, and
-        // RefreshProductIntelligenceAsync receives a possibly null snapshot.
+        // RefreshProductIntelligenceUiAsync receives a possibly null snapshot.
         if (_activeProject is null || _productLoadedProjectId == _activeProject.Id)
             return;
 
         var projectId = _activeProject.Id;
         DomainExplorerStatusText.Text = "Chargement de l'analyse de domaine…";
         WriteStartupTiming($"Product Intelligence demandée pour projet {projectId}");
-        await RefreshProductIntelligenceAsync(_activeProject, _currentProjectSnapshot);
+        await RefreshProductIntelligenceUiAsync(_activeProject, _currentProjectSnapshot);
         _productLoadedProjectId = projectId;
         WriteStartupTiming($"Product Intelligence chargée pour projet {projectId}");
     }
@@ -216,13 +216,13 @@ public partial class MainWindow
             FoundationStatusText.Text =
                 $"Maillage : {summary.LinkOpportunities} recommandation(s) · Indexability moyen : {summary.AverageIndexabilityScore:0.0}/100 · {summary.CriticalChanges} changement(s) critique(s). Backlinks = observations locales uniquement, jamais un index global.";
 
-            AddOverview("Critical", "Régression", "Changements SEO critiques détectés", "Régression technique / indexation", summary.CriticalChanges);
-            AddOverview("High", "Indexation", "Anomalies Sitemap / Crawl / GSC", "Indexabilité / couverture", summary.IndexationIssues);
+            AddCommandItem("Critical", "Régression", "Changements SEO critiques détectés", "Régression technique / indexation", summary.CriticalChanges);
+            AddCommandItem("High", "Indexation", "Anomalies Sitemap / Crawl / GSC", "Indexabilité / couverture", summary.IndexationIssues);
             // The content overview uses the merged list count too, so it moves when competitor or
             // GSC data changes, even without a new crawl.
-            AddOverview("High", "Contenu", "Opportunités Content Intelligence", "Couverture sémantique / cannibalisation", _foundationContent.Count);
-            AddOverview("High", "Maillage", "Opportunités de liens internes", "Autorité interne / découverte", summary.LinkOpportunities);
-            AddOverview("Medium", "Backlinks observés", "Backlinks perdus observés", "Autorité externe observée", summary.LostBacklinks);
+            AddCommandItem("High", "Contenu", "Opportunités Content Intelligence", "Couverture sémantique / cannibalisation", _foundationContent.Count);
+            AddCommandItem("High", "Maillage", "Opportunités de liens internes", "Autorité interne / découverte", summary.LinkOpportunities);
+            AddCommandItem("Medium", "Backlinks observés", "Backlinks perdus observés", "Autorité externe observée", summary.LostBacklinks);
         }
         catch (Exception ex)
         {

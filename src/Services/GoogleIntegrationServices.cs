@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using ALLANIX.SEO.Crawler.Models;
 using Google.Apis.Auth.OAuth2;
+using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Util.Store;
 
 namespace ALLANIX.SEO.Crawler.Services;
@@ -31,11 +32,19 @@ public static class GoogleOAuthService
 
     public static string ClientSecretsPath => Path.Combine(GoogleFolder, "client-secrets.json");
     private static string TokenFolder => Path.Combine(GoogleFolder, "tokens");
+    private const string UserKey = "allanix-seo-crawler";
     public static bool HasClientSecrets => File.Exists(ClientSecretsPath);
     /// <summary>
     /// Any file at any depth under the token folder counts as a stored sign-in.
     /// </summary>
     public static bool HasLocalToken => Directory.Exists(TokenFolder) && Directory.EnumerateFiles(TokenFolder, "*", SearchOption.AllDirectories).Any();
+
+    /// <summary>
+    /// True when the token store holds a token for the account; a null or blank account means the
+    /// user key AuthorizeAsync signs in with.
+    /// </summary>
+    public static async Task<bool> HasStoredCredentialsAsync(string? account)
+        => await new FileDataStore(TokenFolder, true).GetAsync<TokenResponse>(string.IsNullOrWhiteSpace(account) ? UserKey : account) is not null;
 
     public static async Task ImportClientSecretsAsync(string sourcePath, CancellationToken cancellationToken = default)
     {
@@ -73,7 +82,7 @@ public static class GoogleOAuthService
         return await GoogleWebAuthorizationBroker.AuthorizeAsync(
             secrets,
             Scopes,
-            "allanix-seo-crawler",
+            UserKey,
             cancellationToken,
             new FileDataStore(TokenFolder, true));
     }

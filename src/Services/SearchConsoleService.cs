@@ -176,6 +176,6 @@ public static class SearchConsoleService
     /// <summary>
     /// Missing or non-numeric fields read as 0 instead of failing the whole row.
     /// </summary>
-    private static double Number(JsonElement element, string name)
+    internal static double Number(JsonElement element, string name)
         => element.TryGetProperty(name, out var value) && value.TryGetDouble(out var number) ? number : 0;
 }
