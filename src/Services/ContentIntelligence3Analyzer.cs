@@ -33,7 +33,7 @@ public static class ContentIntelligence3Analyzer
             var pageTerms = KeywordClusterEngine.Tokens($"{page.Title} {page.H1} {page.MetaDescription} {path}").ToHashSet(StringComparer.OrdinalIgnoreCase);
             var terms = keywords.SelectMany(KeywordClusterEngine.Tokens).GroupBy(x => x, StringComparer.OrdinalIgnoreCase)
                 .OrderByDescending(x => x.Count()).Select(x => x.Key).ToList();
-            var relatedGaps = gapTerms.Where(x => x.Terms.Count(t => pageTerms.Contains(t) || terms.Contains(t, StringComparer.OrdinalIgnoreCase)) >= Math.Min(2, x.Terms.Count))
+            var relatedGaps = gapTerms.Where(x => x.Terms.Count(t => pageTerms.Contains(t) || terms.Contains(t)) >= Math.Min(2, x.Terms.Count))
                 .Select(x => x.Gap).OrderByDescending(x => x.Score).ToList();
             var missing = terms.Concat(relatedGaps.SelectMany(x => KeywordClusterEngine.Tokens(x.Keyword)))
                 .Where(x => !pageTerms.Contains(x)).Distinct(StringComparer.OrdinalIgnoreCase).Take(8).ToList();

@@ -22,27 +22,19 @@ public static class ExternalMetricsMerger
     /// </summary>
     public static ExternalMetricsMergeSummary ApplySearchConsole(IEnumerable<CrawlResult> results, IReadOnlyList<SearchConsoleMetric> metrics)
     {
-        var pages = Index(results);
         foreach (var page in results)
         {
             page.HasSearchConsoleData = false;
             page.GscClicks = page.GscImpressions = page.GscCtr = page.GscPosition = 0;
         }
-        var matched = 0;
-        foreach (var metric in metrics)
+        return Merge(results, metrics, x => x.Url, false, (page, metric) =>
         {
-            if (!pages.TryGetValue(UrlKey(metric.Url), out var page)) continue;
-            matched++;
-            var previousImpressions = page.GscImpressions;
+            page.GscCtr = Weighted(page.GscCtr, page.GscImpressions, metric.Ctr, metric.Impressions);
+            page.GscPosition = Weighted(page.GscPosition, page.GscImpressions, metric.Position, metric.Impressions);
             page.GscClicks += metric.Clicks;
             page.GscImpressions += metric.Impressions;
-            page.GscCtr = page.HasSearchConsoleData && page.GscImpressions > 0 ? page.GscClicks / page.GscImpressions : metric.Ctr;
-            page.GscPosition = page.HasSearchConsoleData && page.GscImpressions > 0
-                ? (page.GscPosition * previousImpressions + metric.Position * metric.Impressions) / page.GscImpressions
-                : metric.Position;
             page.HasSearchConsoleData = true;
-        }
-        return new(metrics.Count, matched, metrics.Count - matched);
+        });
     }
 
     /// <summary>
@@ -51,28 +43,19 @@ public static class ExternalMetricsMerger
     /// </summary>
     public static ExternalMetricsMergeSummary ApplyGa4(IEnumerable<CrawlResult> results, IReadOnlyList<Ga4Metric> metrics)
     {
-        var pages = Index(results);
         foreach (var page in results)
         {
             page.HasGa4Data = false;
             page.Ga4Sessions = page.Ga4ActiveUsers = page.Ga4Views = page.Ga4EngagementRate = 0;
         }
-        var matched = 0;
-        foreach (var metric in metrics)
+        return Merge(results, metrics, x => x.Url, true, (page, metric) =>
         {
-            var key = UrlKey(metric.Url);
-            if (!pages.TryGetValue(key, out var page) && !pages.TryGetValue(key.Split('?')[0], out page)) continue;
-            matched++;
-            var previousSessions = page.Ga4Sessions;
+            page.Ga4EngagementRate = Weighted(page.Ga4EngagementRate, page.Ga4Sessions, metric.EngagementRate, metric.Sessions);
             page.Ga4Sessions += metric.Sessions;
             page.Ga4ActiveUsers += metric.ActiveUsers;
             page.Ga4Views += metric.Views;
-            page.Ga4EngagementRate = page.HasGa4Data && page.Ga4Sessions > 0
-                ? (page.Ga4EngagementRate * previousSessions + metric.EngagementRate * metric.Sessions) / page.Ga4Sessions
-                : metric.EngagementRate;
             page.HasGa4Data = true;
-        }
-        return new(metrics.Count, matched, metrics.Count - matched);
+        });
     }
 
     /// <summary>
@@ -80,13 +63,8 @@ public static class ExternalMetricsMerger
     /// measure. A failed measure still marks the page analysed, with its error and -1 values.
     /// </summary>
     public static ExternalMetricsMergeSummary ApplyPageSpeed(IEnumerable<CrawlResult> results, IReadOnlyList<PageSpeedMetric> metrics)
-    {
-        var pages = Index(results);
-        var matched = 0;
-        foreach (var metric in metrics)
+        => Merge(results, metrics, x => x.Url, false, (page, metric) =>
         {
-            if (!pages.TryGetValue(UrlKey(metric.Url), out var page)) continue;
-            matched++;
             page.PageSpeedAnalyzed = true;
             page.PageSpeedStrategy = metric.Strategy;
             page.PageSpeedPerformanceScore = metric.PerformanceScore;
@@ -102,16 +80,36 @@ public static class ExternalMetricsMerger
             page.PageSpeedFieldInpMs = metric.FieldInpMs;
             page.PageSpeedFieldOriginFallback = metric.FieldOriginFallback;
             page.PageSpeedError = metric.Error;
+        });
+
+    private static ExternalMetricsMergeSummary Merge<T>(IEnumerable<CrawlResult> results, IReadOnlyList<T> metrics, Func<T, string> url, bool retryWithoutQuery, Action<CrawlResult, T> apply)
+    {
+        var pages = Index(results);
+        var matched = 0;
+        foreach (var metric in metrics)
+        {
+            var key = UrlKey(url(metric));
+            if (!pages.TryGetValue(key, out var page) && !(retryWithoutQuery && pages.TryGetValue(key.Split('?')[0], out page))) continue;
+            matched++;
+            apply(page!, metric);
         }
         return new(metrics.Count, matched, metrics.Count - matched);
     }
+
+    /// <summary>
+    /// Average of the value held so far and a new one, each by its weight; the first row (held
+    /// weight 0) is taken as it is. Example: position 3 over 100 impressions then 10 over 300 gives
+    /// 8.25.
+    /// </summary>
+    private static double Weighted(double held, double heldWeight, double value, double weight)
+        => heldWeight + weight > 0 ? (held * heldWeight + value * weight) / (heldWeight + weight) : value;
 
     /// <summary>
     /// Lower-cased absolute URL without fragment, default port or trailing slash; the query string
     /// is kept. "HTTPS://Site.test:443/Blog/#top" and "https://site.test/blog" give the same key.
     /// Text that is not an absolute URL is only trimmed and lower-cased.
     /// </summary>
-    public static string UrlKey(string url)
+    internal static string UrlKey(string url)
     {
         var text = url.Trim();
         if (Uri.TryCreate(text, UriKind.Absolute, out var uri))
