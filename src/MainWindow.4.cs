@@ -283,7 +283,7 @@ public partial class MainWindow : Window
             // leaves the session open for viewing.
             if (Uri.TryCreate(StartUrlBox.Text, UriKind.Absolute, out var openedRoot))
             {
-                try { await EnsureActiveProjectAsync(openedRoot, autoSelectSingle: true); }
+                try { await EnsureActiveProjectAsync(openedRoot, loadCrawlAutomation: false); }
                 catch { /* La session reste consultable même si le projet associé est inaccessible. */ }
             }
             ClearDetails();

@@ -45,7 +45,7 @@ public partial class MainWindow
         {
             // A null project is turned into an exception so that both failure paths report through
             // the same status message.
-            project = await EnsureActiveProjectAsync(start, promptForName: false) ?? throw new InvalidOperationException("Projet introuvable.");
+            project = await EnsureActiveProjectAsync(start, loadCrawlAutomation: false) ?? throw new InvalidOperationException("Projet introuvable.");
         }
         catch (Exception exception)
         {
@@ -58,7 +58,7 @@ public partial class MainWindow
         {
             // A null plan means preparation was declined or gave nothing to run; it is not an
             // error, so no message is written.
-            plan = await BuildCrawlPlanAsync(start, promptWhenPartial: false);
+            plan = await BuildCrawlPlanAsync(start);
             if (plan is null)
             {
                 return false;
@@ -166,7 +166,7 @@ public partial class MainWindow
         SavePreferences(settings, start.AbsoluteUri);
         try
         {
-            var resumeProject = await EnsureActiveProjectAsync(start, promptForName: false);
+            var resumeProject = await EnsureActiveProjectAsync(start, loadCrawlAutomation: false);
             if (resumeProject is not null)
             {
                 await SaveProjectCrawlAutomationAsync(resumeProject, plan);

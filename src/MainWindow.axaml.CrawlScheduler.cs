@@ -73,7 +73,7 @@ public partial class MainWindow
                 return;
             }
 
-            await RunScheduledCrawlAsync(due, manual: false);
+            await RunScheduledCrawlAsync(due, manualTrigger: false);
         }
         catch (Exception exception)
         {
@@ -345,6 +345,6 @@ public partial class MainWindow
 
         // Runs the form's current settings without saving them first.
         var schedule = CaptureScheduleFromUi(_activeProject);
-        await RunScheduledCrawlAsync(schedule, manual: true);
+        await RunScheduledCrawlAsync(schedule, manualTrigger: true);
     }
 }

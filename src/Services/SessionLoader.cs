@@ -188,25 +188,32 @@ public static class SessionLoader
         // The totals are recomputed for every page, including those with no extraction rows, which
         // end with zero counts and an empty summary.
         foreach (var page in pages)
-        {
-            page.CustomExtractionMatchCount = page.CustomExtractions.Sum(x => x.MatchCount);
-            page.CustomExtractionErrorCount = page.CustomExtractions
-                .Count(x => !string.IsNullOrWhiteSpace(x.Error));
-            page.CustomExtractionSummary = page.CustomExtractions.Count == 0
-                ? string.Empty
-                : string.Join(" · ", page.CustomExtractions.Select(x =>
-                {
-                    // An errored rule shows only its error, never its value or match count.
-                    if (!string.IsNullOrWhiteSpace(x.Error))
-                        return x.RuleName + ": ERREUR " + x.Error;
-                    // Long values are cut so each rule stays readable: a 200-character value keeps
-                    // its first 117 characters plus the ellipsis, 118 characters in all; values of
-                    // 120 or fewer are kept whole.
-                    var value = string.IsNullOrWhiteSpace(x.Value) ? "—" :
-                        x.Value.Length <= 120 ? x.Value : x.Value[..117] + "…";
-                    return $"{x.RuleName}: {x.MatchCount} match(es) · {value}";
-                }));
-        }
+            ApplyCustomExtractionTotals(page);
+    }
+
+    /// <summary>
+    /// Sets the match and error totals and the summary text from page.CustomExtractions; the
+    /// crawler uses it for freshly extracted values so both read the same.
+    /// </summary>
+    internal static void ApplyCustomExtractionTotals(CrawlResult page)
+    {
+        page.CustomExtractionMatchCount = page.CustomExtractions.Sum(x => x.MatchCount);
+        page.CustomExtractionErrorCount = page.CustomExtractions
+            .Count(x => !string.IsNullOrWhiteSpace(x.Error));
+        page.CustomExtractionSummary = page.CustomExtractions.Count == 0
+            ? string.Empty
+            : string.Join(" · ", page.CustomExtractions.Select(x =>
+            {
+                // An errored rule shows only its error, never its value or match count.
+                if (!string.IsNullOrWhiteSpace(x.Error))
+                    return x.RuleName + ": ERREUR " + x.Error;
+                // Long values are cut so each rule stays readable: a 200-character value keeps
+                // its first 117 characters plus the ellipsis, 118 characters in all; values of
+                // 120 or fewer are kept whole.
+                var value = string.IsNullOrWhiteSpace(x.Value) ? "—" :
+                    x.Value.Length <= 120 ? x.Value : x.Value[..117] + "…";
+                return $"{x.RuleName}: {x.MatchCount} match(es) · {value}";
+            }));
     }
 
     private static async Task LoadExternalMetricsAsync(
