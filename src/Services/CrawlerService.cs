@@ -112,6 +112,7 @@ public sealed class CrawlerService : IAsyncDisposable
             var runStartedAt = !resuming ? DateTimeOffset.UtcNow
                 : session!.Metadata.TryGetValue("RunStartedAt", out var text) && DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var at) ? at : DateTimeOffset.MinValue;
             await _db.SaveMetadataAsync(BuildMetadata(start, resuming ? null : runStartedAt), cancellationToken);
+            var done = Restore(session, runStartedAt);
 
             _rate.SetPhase("Découverte robots/sitemaps");
             if (_renderer is not null)
@@ -122,7 +123,7 @@ public sealed class CrawlerService : IAsyncDisposable
             _sitemaps = await DiscoverSitemapsAsync(cancellationToken);
             await _db.SaveSitemapsAsync(_sitemaps, cancellationToken);
 
-            Seed(session, runStartedAt);
+            Seed(done);
             _rate.SetPhase("Crawl");
             await RunWorkersAsync(cancellationToken);
             await FinalizeAsync("Completed");
@@ -135,11 +136,10 @@ public sealed class CrawlerService : IAsyncDisposable
     }
 
     /// <summary>
-    /// Session rows come first; then, when links are followed, the start URL, every sitemap URL
-    /// and the links and redirects of the pages already fetched in this run; then the seeds and
-    /// the sitemap URLs that are new or modified against the baseline.
+    /// Takes in the rows and links of the session file and returns the pages already fetched in
+    /// this run, which are not fetched again.
     /// </summary>
-    private void Seed(CrawlSessionData? session, DateTimeOffset runStartedAt)
+    private List<CrawlResult> Restore(CrawlSessionData? session, DateTimeOffset runStartedAt)
     {
         var done = new List<CrawlResult>();
         foreach (var page in session?.Pages ?? [])
@@ -151,7 +151,16 @@ public sealed class CrawlerService : IAsyncDisposable
         foreach (var link in session?.InternalLinks ?? [])
             _outlinks.GetOrAdd(link.SourceUrl, _ => []).Add(link.TargetUrl);
         _crawled = _discovered = done.Count;
+        return done;
+    }
 
+    /// <summary>
+    /// When links are followed: the start URL, every sitemap URL and the links and redirects of
+    /// the pages already fetched in this run; then the plan's seeds and the sitemap URLs that are
+    /// new or modified against the baseline.
+    /// </summary>
+    private void Seed(List<CrawlResult> done)
+    {
         if (_settings.DiscoverLinks)
         {
             TryEnqueue(_start.AbsoluteUri, 0, filtered: false);
@@ -409,11 +418,14 @@ public sealed class CrawlerService : IAsyncDisposable
             var willRetry = attempt < _settings.RetryCount;
             await _rate.WaitForSlotAsync(cancellationToken);
             var clock = Stopwatch.StartNew();
+            // The timeout covers the headers and the body alike.
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            timeout.CancelAfter(TimeSpan.FromSeconds(Math.Max(1, _settings.TimeoutSeconds)));
             try
             {
                 using var request = new HttpRequestMessage(HttpMethod.Get, url);
                 if (identity) request.Headers.AcceptEncoding.ParseAdd("identity");
-                using var response = await (identity ? _identityHttp : _http).SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                using var response = await (identity ? _identityHttp : _http).SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
                 var status = (int)response.StatusCode;
                 var retry = willRetry && status is >= 500 and <= 599 or 429 or 408 or 425;
                 var retryAfter = response.Headers.RetryAfter is { } header ? header.Delta ?? header.Date - DateTimeOffset.UtcNow : null;
@@ -421,7 +433,7 @@ public sealed class CrawlerService : IAsyncDisposable
                 if (retry) continue;
 
                 byte[] body;
-                try { body = await response.Content.ReadAsByteArrayAsync(cancellationToken); }
+                try { body = await response.Content.ReadAsByteArrayAsync(timeout.Token); }
                 catch (Exception exception) when (!identity && !cancellationToken.IsCancellationRequested && exception is HttpRequestException or IOException or InvalidDataException)
                 {
                     identity = true;

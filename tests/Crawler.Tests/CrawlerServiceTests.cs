@@ -117,4 +117,33 @@ public class CrawlerServiceTests
         Assert.Equal(8, done.Pages.Count);
         Assert.Equal(8, rows.Count);
     }
+
+    [Fact]
+    public async Task ServerErrorIsRetriedOnceAtTheEndAndItsRowReplaced()
+    {
+        using var site = new LocalSite().Html("/", "Accueil", "<a href=\"/flaky\">F</a>").Add("/flaky", new LocalSite.Page(503, "indisponible"));
+        var rows = new ConcurrentDictionary<string, CrawlResult>();
+        await using var crawler = new CrawlerService(new CrawlSettings { RetryCount = 0 }, NewSessionPath());
+        // The page comes back once its first answer is in, so only the final retry can see it.
+        crawler.PageCrawled += row => { rows[row.Url] = row; if (row.StatusCode == 503) site.Html("/flaky", "Revenue", string.Empty); };
+        await crawler.CrawlAsync(site.Root, Token);
+
+        Assert.Equal(200, rows[site.Url("/flaky")].StatusCode);
+        Assert.Equal(1, crawler.Deferred5xxDetected);
+        Assert.Equal(1, crawler.Deferred5xxRetried);
+    }
+
+    [Fact]
+    public async Task UndecodableCompressedBodyIsFetchedAgainWithIdentityEncoding()
+    {
+        var gzipHeader = new Dictionary<string, string> { ["Content-Encoding"] = "gzip" };
+        using var site = new LocalSite().Add("/", new LocalSite.Page(200, "<html><head><title>Brut</title></head></html>", Headers: gzipHeader));
+        var rows = new ConcurrentDictionary<string, CrawlResult>();
+        await using var crawler = new CrawlerService(new CrawlSettings(), NewSessionPath());
+        crawler.PageCrawled += row => rows[row.Url] = row;
+        await crawler.CrawlAsync(site.Root, Token);
+
+        Assert.Equal("Brut", rows[site.Url("/")].Title);
+        Assert.Equal(1, crawler.IdentityEncodingFallbacks);
+    }
 }
