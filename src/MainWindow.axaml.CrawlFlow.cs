@@ -17,6 +17,14 @@ public partial class MainWindow
     // ── Crawl flow ─────────────────────────────────────────────────────────────
     // Gestion du démarrage, de la reprise et de l'exécution asynchrone d'un crawl.
 
+    /// <summary>
+    /// The crawler's page and progress events are posted to the UI thread at Default priority,
+    /// below the crawl's own continuations; this empty job, queued behind them, lets every one of
+    /// them land before the final state, status and project snapshot are read.
+    /// </summary>
+    private static Task DrainCrawlerPostsAsync() =>
+        Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { }, Avalonia.Threading.DispatcherPriority.Default).GetTask();
+
     private async Task<bool> StartCrawlFromUiAsync()
     {
         // A second crawl must not start while one is running, since _crawler and _crawlCts are
@@ -251,6 +259,7 @@ public partial class MainWindow
         try
         {
             await _crawler.CrawlAsync(start, _crawlCts.Token);
+            await DrainCrawlerPostsAsync();
 
             // Final state is captured before the refreshes so the grid and charts show what the
             // crawler ended with.
@@ -271,6 +280,7 @@ public partial class MainWindow
         }
         catch (OperationCanceledException)
         {
+            await DrainCrawlerPostsAsync();
             CaptureCrawlerFinalState();
             RefreshStats();
             RefreshGrid();

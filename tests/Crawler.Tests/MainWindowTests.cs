@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using ALLANIX.SEO.Crawler.Models;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(ALLANIX.SEO.Crawler.Tests.MainWindowTests))]
@@ -38,6 +39,74 @@ public class MainWindowTests
         Assert.False(window.FindControl<Button>("PauseButton")!.IsEnabled);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void StartButtonCrawlsTheTypedSiteIntoTheResultsGrid()
+    {
+        using var site = Site();
+        var window = Open();
+        var grid = Crawl(window, site);
+        Assert.Equal(3, Rows(grid).Count);
+        Assert.Contains(Rows(grid), r => r.Url == site.Url("/b") && r.StatusCode == 404);
+        Assert.Equal("1", window.FindControl<TextBlock>("Status4xxCountText")!.Text);
+        Assert.False(window.FindControl<Button>("StopButton")!.IsEnabled);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void FilterButtonNarrowsTheResultsGridAndClearingRestoresIt()
+    {
+        using var site = Site();
+        var window = Open();
+        var grid = Crawl(window, site);
+        Click(window.FindControl<Button>("Filter4xxButton")!);
+        Assert.Equal(site.Url("/b"), Assert.Single(Rows(grid)).Url);
+        Click(Named(window, "Effacer le filtre"));
+        Assert.Equal(3, Rows(grid).Count);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ExportButtonsWriteTheirFiles()
+    {
+        using var site = Site();
+        var window = Open();
+        Crawl(window, site);
+        var status = window.FindControl<TextBlock>("StatusText")!;
+        Click(Named(window, "Export CSV"));
+        Pump(() => status.Text!.StartsWith("CSV exporté : "));
+        var csv = status.Text!["CSV exporté : ".Length..];
+        Assert.Equal(4, File.ReadAllLines(csv).Length);
+        Click(Named(window, "Export Excel"));
+        Pump(() => status.Text!.StartsWith("Excel multi-onglets exporté : "));
+        Assert.True(File.Exists(status.Text!["Excel multi-onglets exporté : ".Length..]));
+        Click(Named(window, "Export graphe"));
+        Pump(() => status.Text!.StartsWith("Maillage exporté : "));
+        var graphFile = status.Text!["Maillage exporté : ".Length..].Split(" · ")[0];
+        Assert.Contains(site.Url("/a"), File.ReadAllText(Path.Combine(Path.GetDirectoryName(csv)!, graphFile)));
+        window.Close();
+    }
+
+    /// <summary>Home links to /a and to a missing /b; /a links back home.</summary>
+    private static LocalSite Site() => new LocalSite()
+        .Html("/", "Accueil", "<h1>Accueil</h1><a href=\"/a\">A</a> <a href=\"/b\">B</a>")
+        .Html("/a", "Page A", "<h1>A</h1><a href=\"/\">Accueil</a>");
+
+    /// <summary>Types the site into StartUrlBox, clicks Start and waits until the crawl has ended.</summary>
+    private static DataGrid Crawl(MainWindow window, LocalSite site)
+    {
+        window.FindControl<TextBox>("StartUrlBox")!.Text = site.Root.AbsoluteUri;
+        var start = window.FindControl<Button>("StartButton")!;
+        var database = window.FindControl<TextBlock>("DatabaseText")!;
+        Click(start);
+        Pump(() => start.IsEnabled && !string.IsNullOrEmpty(database.Text));
+        return window.FindControl<DataGrid>("ResultsGrid")!;
+    }
+
+    private static List<CrawlResult> Rows(DataGrid grid) => ((IEnumerable<CrawlResult>)grid.ItemsSource!).ToList();
+
+    private static Button Named(Window window, string content) =>
+        window.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, content));
 
     /// <summary>Shows the window and waits until its start-up steps have loaded the projects.</summary>
     internal static MainWindow Open()

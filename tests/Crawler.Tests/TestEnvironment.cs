@@ -18,5 +18,9 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
         Directory.CreateDirectory(Path.Combine(Root, "Desktop"));
+        // GetFolderPath answers "" for a folder that does not exist, which would put the program's
+        // data in the working directory.
+        Directory.CreateDirectory(Path.Combine(Root, ".local", "share"));
+        Directory.CreateDirectory(Path.Combine(Root, ".config"));
     }
 }
