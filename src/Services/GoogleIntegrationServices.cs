@@ -102,6 +102,7 @@ internal static class GoogleApiHttp
         // not interrupt a token refresh already under way; only the HTTP send and body read
         // observe cancellation.
         var token = await credential.GetAccessTokenForRequestAsync(cancellationToken: CancellationToken.None);
+        request.RequestUri = Route(request.RequestUri!);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         request.Headers.UserAgent.ParseAdd("ALLANIX-SEO-Intelligence/1.9.0");
         using var response = await Client.SendAsync(request, cancellationToken);
@@ -114,6 +115,19 @@ internal static class GoogleApiHttp
             throw new HttpRequestException($"Google API {(int)response.StatusCode} {response.ReasonPhrase}: {snippet}");
         }
         return body;
+    }
+
+    /// <summary>
+    /// The GOOGLE_API_BASE_URL setting (e.g. a stand-in on this machine) replaces the scheme, host
+    /// and port of a Google API address and keeps its path and query; unset, the address is left
+    /// as written.
+    /// </summary>
+    public static Uri Route(Uri address)
+    {
+        var baseUrl = AppConfiguration.GetSetting("GOOGLE_API_BASE_URL");
+        if (string.IsNullOrWhiteSpace(baseUrl)) return address;
+        var target = new Uri(baseUrl);
+        return new UriBuilder(address) { Scheme = target.Scheme, Host = target.Host, Port = target.Port }.Uri;
     }
 }
 

@@ -68,7 +68,7 @@ public static class PageSpeedService
             // The key is optional; without it the request is sent with no key parameter.
             if (!string.IsNullOrWhiteSpace(apiKey)) requestUrl.Append("&key=").Append(Uri.EscapeDataString(apiKey.Trim()));
 
-            using var response = await Client.GetAsync(requestUrl.ToString(), cancellationToken);
+            using var response = await Client.GetAsync(GoogleApiHttp.Route(new Uri(requestUrl.ToString())), cancellationToken);
             var json = await response.Content.ReadAsStringAsync(cancellationToken);
             if (!response.IsSuccessStatusCode)
             {

@@ -18,5 +18,7 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
         Directory.CreateDirectory(Path.Combine(Root, "Desktop"));
+        // GetFolderPath(LocalApplicationData) answers "" while this folder does not exist.
+        Directory.CreateDirectory(Path.Combine(Root, ".local", "share"));
     }
 }
