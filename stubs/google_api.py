@@ -225,7 +225,7 @@ def pagespeed(query):
     if not 200 <= status < 300:
         reason = f"(Status code: {status})" if status else "(Details: net::ERR_CONNECTION_FAILED)"
         return error(400 if status else 500, f"Lighthouse returned error: {'ERRORED' if status else 'FAILED'}_DOCUMENT_REQUEST. "
-                     f"Lighthouse was unable to reliably load the page you requested. {reason}", "INVALID_ARGUMENT")
+                     f"Lighthouse was unable to reliably load the page you requested. {reason}", "INVALID_ARGUMENT" if status else "INTERNAL")
     page = PageParser()
     page.feed(body.decode("utf-8", "replace"))
     rtt, kbps, slowdown = THROTTLING[strategy]
