@@ -48,7 +48,7 @@ public static partial class FoundationIntelligenceAnalyzer
             return 0;
         }
     }
-    private static async Task<List<LinkRow>> LoadLinksAsync(string path,CancellationToken ct)
+    internal static async Task<List<LinkRow>> LoadLinksAsync(string path,CancellationToken ct)
     {
         var list=new List<LinkRow>();if(string.IsNullOrWhiteSpace(path)||!File.Exists(path))return list;
         var cb=new SqliteConnectionStringBuilder{DataSource=path,Mode=SqliteOpenMode.ReadOnly};await using var cn=new SqliteConnection(cb.ToString());await cn.OpenAsync(ct);
@@ -149,5 +149,5 @@ public static partial class FoundationIntelligenceAnalyzer
     /// </summary>
     internal static string Host(string u){try{var h=new Uri(u).Host;return h.StartsWith("www.",StringComparison.OrdinalIgnoreCase)?h[4..]:h;}catch{return string.Empty;}}
     private sealed record PageRow(string Url,int Status,string Title,string H1,int H1Count,int H2Count,int WordCount,string Canonical,string Robots,string XRobots,bool Indexable,bool Blocked,bool InSitemap,bool HasGsc,double GscPosition,int Inlinks,int Depth,double PageRank);
-    private sealed record LinkRow(string Source,string Target,string Anchor,bool Internal,string Rel);
+    internal sealed record LinkRow(string Source,string Target,string Anchor,bool Internal,string Rel);
 }

@@ -117,6 +117,6 @@ public static class KeywordClusterEngine
     /// Tokens are letter/digit runs of two or more characters, minus stop words, deduplicated per
     /// text. Order of first appearance is kept, which the two-token cluster key relies on.
     /// </summary>
-    private static IEnumerable<string> Tokens(string text) => Regex.Matches(text.ToLowerInvariant(), @"[\p{L}\p{Nd}]{2,}")
+    internal static IEnumerable<string> Tokens(string text) => Regex.Matches(text.ToLowerInvariant(), @"[\p{L}\p{Nd}]{2,}")
         .Select(x => x.Value).Where(x => !Stop.Contains(x)).Distinct(StringComparer.OrdinalIgnoreCase);
 }
