@@ -26,8 +26,8 @@ public static class SeoProductIntelligenceService
     public static IEnumerable<DomainKeywordItem> BuildDomainKeywords(IEnumerable<GscOpportunityItem> gsc, IEnumerable<KeywordOpportunityItem> keywords)
     {
         var rows = gsc.Where(x => !string.IsNullOrWhiteSpace(x.Query)).GroupBy(x => x.Query.Trim(), StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.MaxBy(x => x.Impressions)!, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(x => x.Key, x => new DomainKeywordItem { Keyword = x.Key, Url = x.Value.Url, Impressions = x.Value.Impressions, Clicks = x.Value.Clicks, Ctr = x.Value.Ctr, Position = x.Value.Position, OpportunityScore = x.Value.Score, Source = "GSC" }, StringComparer.OrdinalIgnoreCase);
+            .Select(g => (Keyword: g.Key, Row: g.MaxBy(x => x.Impressions)!))
+            .ToDictionary(x => x.Keyword, x => new DomainKeywordItem { Keyword = x.Keyword, Url = x.Row.Url, Impressions = x.Row.Impressions, Clicks = x.Row.Clicks, Ctr = x.Row.Ctr, Position = x.Row.Position, OpportunityScore = x.Row.Score, Source = "GSC" }, StringComparer.OrdinalIgnoreCase);
         foreach (var k in keywords.Where(x => !string.IsNullOrWhiteSpace(x.Keyword)))
         {
             if (rows.TryGetValue(k.Keyword.Trim(), out var known))

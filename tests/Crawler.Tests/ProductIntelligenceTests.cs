@@ -76,6 +76,23 @@ public class ProductIntelligenceTests
     }
 
     [Fact]
+    public void DomainKeywordsMergeSearchConsoleAndKeywordIntelligence()
+    {
+        List<GscOpportunityItem> gsc =
+        [
+            new() { Query = "chaussures trail", Url = Site + "/a", Impressions = 100, Position = 8, Score = 40 },
+            new() { Query = "Chaussures Trail", Url = Site + "/b", Impressions = 300, Position = 5, Score = 30 }
+        ];
+        List<KeywordOpportunityItem> keywords = [new() { Keyword = "chaussures trail", Score = 70 }, new() { Keyword = "trail femme", SerpPosition = 14, Score = 55 }];
+
+        var rows = SeoProductIntelligenceService.BuildDomainKeywords(gsc, keywords).ToList();
+
+        Assert.Equal(2, rows.Count);
+        Assert.Equal((Site + "/b", 300d, 70d, "GSC"), (rows[0].Url, rows[0].Impressions, rows[0].OpportunityScore, rows[0].Source));
+        Assert.Equal(("trail femme", 14d, "Keyword Intelligence"), (rows[1].Keyword, rows[1].Position, rows[1].Source));
+    }
+
+    [Fact]
     public void DiscoveryFeedsArticleIdeasThatThePlannerCanParse()
     {
         List<GscOpportunityItem> gsc =
