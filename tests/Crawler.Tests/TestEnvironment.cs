@@ -1,4 +1,9 @@
 using System.Runtime.CompilerServices;
+using Xunit;
+
+// Tests share process-wide settings (environment variables, preferences.json, the token folder),
+// so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ALLANIX.SEO.Crawler.Tests;
 
