@@ -1,4 +1,9 @@
 using System.Runtime.CompilerServices;
+using Xunit;
+
+// Tests share process-wide settings (environment variables, preferences.json, the token folder),
+// so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ALLANIX.SEO.Crawler.Tests;
 
@@ -18,9 +23,7 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
         Directory.CreateDirectory(Path.Combine(Root, "Desktop"));
-        // GetFolderPath answers "" for a folder that does not exist, which would put the program's
-        // data in the working directory.
+        // GetFolderPath(LocalApplicationData) answers "" while this folder does not exist.
         Directory.CreateDirectory(Path.Combine(Root, ".local", "share"));
-        Directory.CreateDirectory(Path.Combine(Root, ".config"));
     }
 }
