@@ -49,6 +49,9 @@ public class MainWindowTests
         Assert.Equal(3, Rows(grid).Count);
         Assert.Contains(Rows(grid), r => r.Url == site.Url("/b") && r.StatusCode == 404);
         Assert.Equal("1", window.FindControl<TextBlock>("Status4xxCountText")!.Text);
+        Assert.Equal("Toutes les URLs · 3", window.FindControl<TextBlock>("ResultsFilterSummaryText")!.Text);
+        Assert.StartsWith("Crawl terminé", window.FindControl<TextBlock>("StatusText")!.Text);
+        Assert.Equal("3", window.FindControl<TextBlock>("ProjectUrlsText")!.Text);
         Assert.False(window.FindControl<Button>("StopButton")!.IsEnabled);
         window.Close();
     }
