@@ -70,6 +70,21 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void ReopenedWindowLoadsTheDomainTabWhenItOpens()
+    {
+        using var site = Site();
+        var first = Open();
+        Crawl(first, site);
+        first.Close();
+        var window = Open();
+        var topPages = window.FindControl<DataGrid>("TopPagesGrid")!;
+        Assert.Empty((System.Collections.IEnumerable)topPages.ItemsSource!);
+        window.FindControl<TabControl>("MainTabs")!.SelectedItem = window.FindControl<TabItem>("DomainExplorerTab");
+        Pump(() => ((System.Collections.IEnumerable)topPages.ItemsSource!).Cast<object>().Count() == 2);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void ExportButtonsWriteTheirFiles()
     {
         using var site = Site();
