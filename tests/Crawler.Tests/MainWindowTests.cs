@@ -106,12 +106,12 @@ public class MainWindowTests
     }
 
     /// <summary>Home links to /a and to a missing /b; /a links back home.</summary>
-    private static LocalSite Site() => new LocalSite()
+    internal static LocalSite Site() => new LocalSite()
         .Html("/", "Accueil", "<h1>Accueil</h1><a href=\"/a\">A</a> <a href=\"/b\">B</a>")
         .Html("/a", "Page A", "<h1>A</h1><a href=\"/\">Accueil</a>");
 
     /// <summary>Types the site into StartUrlBox, clicks Start and waits until the crawl has ended.</summary>
-    private static DataGrid Crawl(MainWindow window, LocalSite site)
+    internal static DataGrid Crawl(MainWindow window, LocalSite site)
     {
         window.FindControl<TextBox>("StartUrlBox")!.Text = site.Root.AbsoluteUri;
         var start = window.FindControl<Button>("StartButton")!;
@@ -121,9 +121,9 @@ public class MainWindowTests
         return window.FindControl<DataGrid>("ResultsGrid")!;
     }
 
-    private static List<CrawlResult> Rows(DataGrid grid) => ((IEnumerable<CrawlResult>)grid.ItemsSource!).ToList();
+    internal static List<CrawlResult> Rows(DataGrid grid) => ((IEnumerable<CrawlResult>)grid.ItemsSource!).ToList();
 
-    private static Button Named(Window window, string content) =>
+    internal static Button Named(Window window, string content) =>
         window.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, content));
 
     /// <summary>Shows the window and waits until its start-up steps have loaded the projects.</summary>
