@@ -16,10 +16,11 @@ internal sealed class LocalSite : IDisposable
     private readonly Dictionary<string, Page> _pages = new(StringComparer.Ordinal);
     private readonly List<string> _requests = [];
 
-    public LocalSite()
+    /// <summary>A host other than 127.0.0.1 on port 80 gives a site whose project URL (host only) reaches it.</summary>
+    public LocalSite(string host = "127.0.0.1", int port = 0)
     {
-        var port = FreePort();
-        Root = new Uri($"http://127.0.0.1:{port}/");
+        if (port == 0) port = FreePort();
+        Root = new Uri($"http://{host}:{port}/");
         _listener.Prefixes.Add(Root.AbsoluteUri);
         _listener.Start();
         _ = Task.Run(ServeAsync);
