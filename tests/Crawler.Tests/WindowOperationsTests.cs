@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using ALLANIX.SEO.Crawler.Models;
+using ALLANIX.SEO.Crawler.Services;
 using Xunit;
 using static ALLANIX.SEO.Crawler.Tests.MainWindowTests;
 
@@ -56,8 +57,6 @@ public class WindowOperationsTests
     {
         var path = Environment.GetEnvironmentVariable("PATH");
         var tasks = Path.Combine(TestEnvironment.Root, "schtasks-" + Guid.NewGuid().ToString("N") + ".json");
-        Environment.SetEnvironmentVariable("PATH", StandIn.StubsFolder + Path.PathSeparator + path);
-        Environment.SetEnvironmentVariable("SCHTASKS_FILE", tasks);
         try
         {
             using var site = Site();
@@ -65,6 +64,12 @@ public class WindowOperationsTests
             Crawl(window, site);
             var tab = Tab(window, "MonitoringTab");
             var status = window.FindControl<TextBlock>("WindowsTaskStatusText")!;
+            Pump(() => status.Text == "Tâche Windows : état inconnu");
+            Click(In(tab, "Installer la tâche Windows"));
+            Pump(() => status.Text!.StartsWith("Tâche Windows : schtasks.exe introuvable ou non exécutable · "));
+            Environment.SetEnvironmentVariable("PATH", StandIn.StubsFolder + Path.PathSeparator + path);
+            Environment.SetEnvironmentVariable("SCHTASKS_FILE", tasks);
+            Click(In(tab, "Actualiser"));
             Pump(() => status.Text?.Contains("non installée") == true);
             Click(In(tab, "Installer la tâche Windows"));
             Pump(() => status.Text == "Tâche Windows : installée · Quotidien à 03:00");
@@ -73,6 +78,8 @@ public class WindowOperationsTests
             Pump(() => status.Text!.StartsWith("Tâche Windows : installée · contrôle possible"));
             Click(In(tab, "Retirer la tâche Windows"));
             Pump(() => status.Text == "Tâche Windows : supprimée");
+            Click(In(tab, "Retirer la tâche Windows"));
+            Pump(() => status.Text == "Tâche Windows : échec (code 1) · ERROR: The system cannot find the file specified.");
             Click(In(tab, "Actualiser"));
             Pump(() => status.Text?.Contains("non installée") == true);
             window.Close();
@@ -88,30 +95,60 @@ public class WindowOperationsTests
     public void BackgroundScheduledRunCrawlsTheProjectAndCloses()
     {
         using var site = HostSite(12);
-        var first = Open();
-        Crawl(first, site);
-        var project = (SeoProject)first.FindControl<ComboBox>("ProjectBox")!.SelectedItem!;
-        var tab = Tab(first, "MonitoringTab");
-        first.FindControl<CheckBox>("ScheduleEnabledCheckBox")!.IsChecked = true;
-        Click(In(tab, "Enregistrer"));
-        Pump(() => first.FindControl<TextBlock>("ScheduleStateText")!.Text == "Planification active");
-        first.Close();
+        RunInBackground(999_999);
+        var project = SaveEnabledSchedule(site);
         var requests = site.Requests.Count;
-
-        var background = new MainWindow();
-        var closed = false;
-        background.Closed += (_, _) => closed = true;
-        background.ConfigureBackgroundScheduledRun(project.Id);
-        background.Show();
-        Assert.Equal(WindowState.Minimized, background.WindowState);
-        Pump(() => closed);
+        RunInBackground(project.Id);
         Assert.True(site.Requests.Count > requests);
+        AssertOneCompletedRun(project);
+    }
 
+    [AvaloniaFact]
+    public async Task ADueScheduleRunsWhenTheWindowOpens()
+    {
+        using var site = HostSite(16);
+        var project = SaveEnabledSchedule(site);
+        var store = new ProjectIntelligenceStore();
+        var schedule = (await store.GetCrawlScheduleAsync(project.Id, TestContext.Current.CancellationToken))!;
+        await store.UpdateCrawlScheduleRunTimesAsync(schedule.Id, null, DateTimeOffset.Now.AddMinutes(-1), TestContext.Current.CancellationToken);
+        AssertOneCompletedRun(project);
+    }
+
+    /// <summary>Crawls the site, saves its project's schedule enabled and closes the window.</summary>
+    private static SeoProject SaveEnabledSchedule(LocalSite site)
+    {
         var window = Open();
-        window.FindControl<ComboBox>("ProjectBox")!.SelectedItem = window.FindControl<ComboBox>("ProjectBox")!.Items.OfType<SeoProject>().Single(p => p.Id == project.Id);
+        Crawl(window, site);
+        var project = (SeoProject)window.FindControl<ComboBox>("ProjectBox")!.SelectedItem!;
+        var tab = Tab(window, "MonitoringTab");
+        window.FindControl<CheckBox>("ScheduleEnabledCheckBox")!.IsChecked = true;
+        Click(In(tab, "Enregistrer"));
+        Pump(() => window.FindControl<TextBlock>("ScheduleStateText")!.Text == "Planification active");
+        window.Close();
+        return project;
+    }
+
+    /// <summary>Opens the window as App does for --background-scheduled-project and waits until it closes itself.</summary>
+    private static void RunInBackground(long projectId)
+    {
+        var window = new MainWindow();
+        var closed = false;
+        window.Closed += (_, _) => closed = true;
+        window.ConfigureBackgroundScheduledRun(projectId);
+        window.Show();
+        Assert.Equal(WindowState.Minimized, window.WindowState);
+        Pump(() => closed);
+    }
+
+    /// <summary>Opens the window on the project's monitoring tab, whose runs grid must hold one completed run.</summary>
+    private static void AssertOneCompletedRun(SeoProject project)
+    {
+        var window = Open();
+        var box = window.FindControl<ComboBox>("ProjectBox")!;
+        box.SelectedItem = box.Items.OfType<SeoProject>().Single(p => p.Id == project.Id);
         Tab(window, "MonitoringTab");
         var runs = window.FindControl<DataGrid>("ScheduleRunsGrid")!;
-        Pump(() => Items<CrawlScheduleRun>(runs).Count == 1);
+        Pump(() => Items<CrawlScheduleRun>(runs).Count == 1 && Items<CrawlScheduleRun>(runs)[0].Status != "Running");
         Assert.Equal("Completed", Items<CrawlScheduleRun>(runs)[0].Status);
         window.Close();
     }
