@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
@@ -95,10 +96,23 @@ public class WindowOperationsTests
     public void BackgroundScheduledRunCrawlsTheProjectAndCloses()
     {
         using var site = HostSite(12);
-        RunInBackground(999_999);
+        var idle = new MainWindow();
+        var closed = false;
+        idle.Closed += (_, _) => closed = true;
+        idle.ConfigureBackgroundScheduledRun(999_999);
+        idle.Show();
+        Assert.Equal(WindowState.Minimized, idle.WindowState);
+        Pump(() => closed);
+
         var project = SaveEnabledSchedule(site);
         var requests = site.Requests.Count;
-        RunInBackground(project.Id);
+        // The program itself, started as its scheduled task starts it, on a virtual display.
+        var start = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in new[] { "-a", Path.Combine(AppContext.BaseDirectory, "ALLANIX.SEO.Crawler"), "--background-scheduled-project", project.Id.ToString() })
+            start.ArgumentList.Add(argument);
+        using var program = Process.Start(start)!;
+        Assert.True(program.WaitForExit(120_000), "Le programme ne s'est pas fermé.");
+        Assert.Equal(0, program.ExitCode);
         Assert.True(site.Requests.Count > requests);
         AssertOneCompletedRun(project);
     }
@@ -126,18 +140,6 @@ public class WindowOperationsTests
         Pump(() => window.FindControl<TextBlock>("ScheduleStateText")!.Text == "Planification active");
         window.Close();
         return project;
-    }
-
-    /// <summary>Opens the window as App does for --background-scheduled-project and waits until it closes itself.</summary>
-    private static void RunInBackground(long projectId)
-    {
-        var window = new MainWindow();
-        var closed = false;
-        window.Closed += (_, _) => closed = true;
-        window.ConfigureBackgroundScheduledRun(projectId);
-        window.Show();
-        Assert.Equal(WindowState.Minimized, window.WindowState);
-        Pump(() => closed);
     }
 
     /// <summary>Opens the window on the project's monitoring tab, whose runs grid must hold one completed run.</summary>
