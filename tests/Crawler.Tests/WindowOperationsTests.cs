@@ -107,7 +107,7 @@ public class WindowOperationsTests
         var project = SaveEnabledSchedule(site);
         var requests = site.Requests.Count;
         // The program itself, started as its scheduled task starts it, on a virtual display.
-        var start = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo("xvfb-run");
         foreach (var argument in new[] { "-a", Path.Combine(AppContext.BaseDirectory, "ALLANIX.SEO.Crawler"), "--background-scheduled-project", project.Id.ToString() })
             start.ArgumentList.Add(argument);
         using var program = Process.Start(start)!;
