@@ -97,6 +97,10 @@ public partial class MainWindow : Window
                 PageSpeedStatusText.Text = $"PageSpeed {strategy} · {p.done:N0}/{p.total:N0}…";
             });
             var metrics = await PageSpeedService.AnalyzeAsync(urls, strategy, key, concurrency, progress);
+            // The last progress report is still queued on the UI thread when the analysis returns,
+            // and the SQLite saves below finish synchronously: yielding lets it run first, so it
+            // cannot overwrite the final status.
+            await Task.Yield();
             var summary = ExternalMetricsMerger.ApplyPageSpeed(_results, metrics);
             await PersistExternalMetricsAsync(new Dictionary<string, string>
             {
