@@ -46,12 +46,26 @@ public class WindowGoogleTests : IAsyncDisposable
     private static async Task ConnectAsync(MainWindow window)
     {
         PickedFiles.Answer(window, Path.Combine(StandIn.StubsFolder, "google-client-secrets.json"));
+        var status = Get<TextBlock>(window, "GoogleConnectionStatusText");
         Click(Get<Button>(window, "ImportGoogleOAuthButton"));
-        Pump(() => Text(window, "GoogleConnectionStatusText") == "Client OAuth Desktop importé. Cliquez sur Connecter Google.");
+        AwaitStatus(status, "Client OAuth Desktop importé", "Import OAuth impossible");
+        Assert.Equal("Client OAuth Desktop importé. Cliquez sur Connecter Google.", status.Text);
         await StandIn.RunAsync("google_token.py", Token);
         Click(Get<Button>(window, "ConnectGoogleButton"));
-        Pump(() => Text(window, "GoogleConnectionStatusText") == "Google connecté en lecture seule pour Search Console et Analytics.");
+        AwaitStatus(status, "Google connecté", "Connexion Google impossible");
+        Assert.Equal("Google connecté en lecture seule pour Search Console et Analytics.", status.Text);
     }
+
+    private static async Task<(MainWindow Window, DataGrid Grid)> CrawlAndConnectAsync(LocalSite site)
+    {
+        var window = Open();
+        var grid = Crawl(window, site);
+        await ConnectAsync(window);
+        return (window, grid);
+    }
+
+    /// <summary>Runs the UI thread until the status text starts with one of the given endings.</summary>
+    private static void AwaitStatus(TextBlock status, params string[] endings) => Pump(() => endings.Any(e => status.Text?.StartsWith(e) == true));
 
     [AvaloniaFact]
     public async Task ImportConnectAndDisconnectGoogle()
@@ -70,16 +84,14 @@ public class WindowGoogleTests : IAsyncDisposable
     {
         using var site = GoogleSite();
         using var google = GoogleApi(site);
-        var window = Open();
-        var grid = Crawl(window, site);
-        await ConnectAsync(window);
+        var (window, grid) = await CrawlAndConnectAsync(site);
         var status = Get<TextBlock>(window, "GscStatusText");
         Click(Get<Button>(window, "LoadGscSitesButton"));
-        Pump(() => status.Text!.StartsWith("1 propriété(s) détectée(s)"));
+        AwaitStatus(status, "1 propriété(s) détectée(s)");
         Assert.Equal(site.Root.AbsoluteUri, Get<TextBox>(window, "GscPropertyBox").Text);
 
         Click(Get<Button>(window, "ImportGscButton"));
-        Pump(() => status.Text!.StartsWith("GSC importé") || status.Text.StartsWith("Import GSC impossible"));
+        AwaitStatus(status, "GSC importé", "Import GSC impossible");
         Assert.StartsWith("GSC importé · 4 page(s) reçue(s) · 4 appariée(s) · 0 non appariée(s) · ", status.Text);
         var guide = Rows(grid).Single(r => r.Url == site.Url("/blog/guide-seo/"));
         Assert.True(guide.HasSearchConsoleData && guide.GscClicks > 0 && guide.GscPosition is > 4 and < 20);
@@ -109,14 +121,12 @@ public class WindowGoogleTests : IAsyncDisposable
     {
         using var site = GoogleSite();
         using var google = GoogleApi(site);
-        var window = Open();
-        var grid = Crawl(window, site);
-        await ConnectAsync(window);
+        var (window, grid) = await CrawlAndConnectAsync(site);
         var status = Get<TextBlock>(window, "Ga4StatusText");
         Click(Get<Button>(window, "LoadGa4PropertiesButton"));
-        Pump(() => status.Text!.StartsWith("1 propriété(s) GA4"));
+        AwaitStatus(status, "1 propriété(s) GA4");
         Click(Get<Button>(window, "ImportGa4Button"));
-        Pump(() => status.Text!.StartsWith("GA4 importé") || status.Text.StartsWith("Import GA4 impossible"));
+        AwaitStatus(status, "GA4 importé", "Import GA4 impossible");
         Assert.Equal("GA4 importé · 4 ligne(s) reçue(s) · 4 appariée(s) · 0 non appariée(s).", status.Text);
         Assert.Equal(4, Rows(grid).Count(r => r.HasGa4Data && r.Ga4Sessions > 0 && r.Ga4SessionsLabel != "—"));
         Assert.Equal("4", Text(window, "GoogleGa4CountText"));
@@ -135,7 +145,7 @@ public class WindowGoogleTests : IAsyncDisposable
         Pump(() => Get<TextBox>(window, "GscPropertyBox").Text == site.Root.AbsoluteUri);
         Click(Named(window, "Comparer les périodes"));
         var text = Get<TextBlock>(window, "GscPeriodComparisonText");
-        Pump(() => text.Text!.Contains(" | ") || text.Text.StartsWith("Comparaison GSC impossible"));
+        AwaitStatus(text, "7 j", "Comparaison GSC impossible");
         // Rows go back 14 days: the 7-day window holds 188 clicks, the 28- and 90-day ones all 345.
         var parts = text.Text!.Split("   |   ");
         Assert.True(parts.Length == 3, text.Text);
@@ -161,7 +171,7 @@ public class WindowGoogleTests : IAsyncDisposable
         var grid = Crawl(window, site);
         var status = Get<TextBlock>(window, "PageSpeedStatusText");
         Click(Get<Button>(window, "RunPageSpeedButton"));
-        Pump(() => status.Text!.StartsWith("PageSpeed terminé") || status.Text.StartsWith("PageSpeed impossible"));
+        AwaitStatus(status, "PageSpeed terminé", "PageSpeed impossible");
         Assert.Equal("PageSpeed terminé · 2/2 appariée(s) · 0 erreur(s) API/Lighthouse.", status.Text);
         var light = Rows(grid).Single(r => r.Url == site.Url("/leger"));
         Assert.True(light.PageSpeedAnalyzed && light.PageSpeedPerformanceScore > 50 && light.PageSpeedPerformanceLabel != "—");
@@ -186,9 +196,8 @@ public class WindowGoogleTests : IAsyncDisposable
         Get<CheckBox>(window, "AutoPageSpeedCheckBox").IsChecked = true;
         var grid = Crawl(window, site);
         var status = Get<TextBlock>(window, "PageSpeedStatusText");
-        Pump(() => status.Text!.StartsWith("PageSpeed terminé") || status.Text.StartsWith("PageSpeed impossible"));
+        AwaitStatus(status, "PageSpeed terminé", "PageSpeed impossible");
         Assert.Equal(2, Rows(grid).Count(r => r.PageSpeedAnalyzed && r.PageSpeedPerformanceScore >= 0));
-        Get<CheckBox>(window, "AutoPageSpeedCheckBox").IsChecked = false;
         window.Close();
     }
 
