@@ -16,9 +16,10 @@ internal sealed class LocalSite : IDisposable
     private readonly Dictionary<string, Page> _pages = new(StringComparer.Ordinal);
     private readonly List<string> _requests = [];
 
-    public LocalSite()
+    /// <summary>Serves on the given port, or on a free one when it is 0.</summary>
+    public LocalSite(int port = 0)
     {
-        var port = FreePort();
+        port = port == 0 ? FreePort() : port;
         Root = new Uri($"http://127.0.0.1:{port}/");
         _listener.Prefixes.Add(Root.AbsoluteUri);
         _listener.Start();
