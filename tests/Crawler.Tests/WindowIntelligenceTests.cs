@@ -39,10 +39,16 @@ public class WindowIntelligenceTests
         }));
     }
 
-    /// <summary>The search stand-in reading the index at path (re-read on each search).</summary>
-    private static StandIn Engine(string path) => new("search_engine.py", "SERP_ENDPOINT", ["--index", path], "/html/");
-
-    private static string IndexPath() => Path.Combine(TestEnvironment.Root, Guid.NewGuid().ToString("N") + ".json");
+    /// <summary>
+    /// The search stand-in on a fresh index for the site, written at index (the stand-in reads it
+    /// again on each search).
+    /// </summary>
+    private static StandIn Engine(LocalSite site, out string index)
+    {
+        index = Path.Combine(TestEnvironment.Root, Guid.NewGuid().ToString("N") + ".json");
+        WriteIndex(index, site);
+        return new("search_engine.py", "SERP_ENDPOINT", ["--index", index], "/html/");
+    }
 
     /// <summary>Home, a trail shoe page and a jacket page; "homme" is in two titles.</summary>
     private static LocalSite TrailSite(int port = 0) => new LocalSite(port)
@@ -59,16 +65,18 @@ public class WindowIntelligenceTests
     private static T Get<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
 
     /// <summary>
-    /// Crawls the site and waits for this crawl's own end: the window may open on an earlier
+    /// Opens the window, crawls the site and waits for this crawl's own end: the window may open on an earlier
     /// session, whose path already fills the box MainWindowTests.Crawl waits on.
     /// </summary>
-    private static void CrawlSite(MainWindow window, LocalSite site)
+    private static MainWindow Crawled(LocalSite site)
     {
+        var window = Open();
         var status = Get<TextBlock>(window, "StatusText");
         status.Text = string.Empty;
         Crawl(window, site);
         var start = Get<Button>(window, "StartButton");
         Pump(() => start.IsEnabled && status.Text!.StartsWith("Crawl terminé"));
+        return window;
     }
 
     /// <summary>Types the seeds, ticks the live SERP check and waits for the keyword analysis.</summary>
@@ -108,11 +116,8 @@ public class WindowIntelligenceTests
     public void KeywordAnalysisChecksLiveResultsAndDiscoveryFollowsASeed()
     {
         using var site = TrailSite();
-        var index = IndexPath();
-        WriteIndex(index, site);
-        using var engine = Engine(index);
-        var window = Open();
-        CrawlSite(window, site);
+        using var engine = Engine(site, out _);
+        var window = Crawled(site);
 
         AnalyzeKeywords(window, Trail, Question);
 
@@ -134,11 +139,8 @@ public class WindowIntelligenceTests
     public void RankTrackingTakesTheKeywordsAndASecondRunShowsTheMoves()
     {
         using var site = TrailSite();
-        var index = IndexPath();
-        WriteIndex(index, site);
-        using var engine = Engine(index);
-        var window = Open();
-        CrawlSite(window, site);
+        using var engine = Engine(site, out var index);
+        var window = Crawled(site);
         AnalyzeKeywords(window, Trail, Question);
 
         Click(Get<Button>(window, "SeedRankFromKeywordsButton"));
@@ -162,11 +164,8 @@ public class WindowIntelligenceTests
     public void CompetitorAnalysisFindsRivalDomainsAndKeywordGaps()
     {
         using var site = TrailSite();
-        var index = IndexPath();
-        WriteIndex(index, site);
-        using var engine = Engine(index);
-        var window = Open();
-        CrawlSite(window, site);
+        using var engine = Engine(site, out _);
+        var window = Crawled(site);
         Get<TextBox>(window, "RankKeywordsBox").Text = Trail + "\n" + Batons;
         TrackRanks(window);
 
@@ -184,6 +183,7 @@ public class WindowIntelligenceTests
         var rando = Assert.Single(domains, d => d.Domain == "www.rando.example");
         Assert.Contains(domains, d => d.Domain == "www.magasin-sport.example");
         Assert.DoesNotContain(domains, d => d.Domain == "127.0.0.1");
+        Assert.NotEqual(0, rando.ShareOfVoice);
         Assert.Equal(rando.ShareOfVoiceLabel, Cell(domainsGrid, "Part de voix", rando));
         Assert.EndsWith("%", Get<TextBlock>(window, "CompetitorSovText").Text);
         window.Close();
@@ -193,8 +193,7 @@ public class WindowIntelligenceTests
     public void ContentOptimizerAuditsACrawledPage()
     {
         using var site = TrailSite();
-        var window = Open();
-        CrawlSite(window, site);
+        var window = Crawled(site);
 
         Get<TextBox>(window, "ContentOptimizerUrlBox").Text = site.Url("/chaussures");
         Click(Named(window, "Analyser le contenu"));
@@ -221,8 +220,7 @@ public class WindowIntelligenceTests
         using var site = TrailSite(80)
             .Add("/robots.txt", new LocalSite.Page(200, "User-agent: GPTBot\nDisallow: /\n\nUser-agent: *\nAllow: /\n", "text/plain"))
             .Add("/llms.txt", new LocalSite.Page(200, "# Boutique trail\n\n- [Chaussures](/chaussures)\n- [Vestes](/vestes)\n", "text/plain"));
-        var window = Open();
-        CrawlSite(window, site);
+        var window = Crawled(site);
 
         var run = Get<Button>(window, "RunAeoButton");
         var status = Get<TextBlock>(window, "AeoStatusText");
@@ -240,11 +238,8 @@ public class WindowIntelligenceTests
     public void ContentPlanComesFromTheKeywordsAndKeepsItsState()
     {
         using var site = TrailSite();
-        var index = IndexPath();
-        WriteIndex(index, site);
-        using var engine = Engine(index);
-        var window = Open();
-        CrawlSite(window, site);
+        using var engine = Engine(site, out _);
+        var window = Crawled(site);
         AnalyzeKeywords(window, Question);
 
         var status = Get<TextBlock>(window, "ContentPlannerStatusText");
@@ -274,8 +269,7 @@ public class WindowIntelligenceTests
     public void KeywordWorkspaceListFlow()
     {
         using var site = TrailSite();
-        var window = Open();
-        CrawlSite(window, site);
+        var window = Crawled(site);
         var tabs = Get<TabControl>(window, "MainTabs");
         tabs.SelectedItem = Get<TabItem>(window, "KeywordWorkspaceTab");
         var grid = Get<DataGrid>(window, "KeywordWorkspaceGrid");
@@ -335,8 +329,7 @@ public class WindowIntelligenceTests
     public void DomainAndBacklinkViewsFillFromTheCrawlThroughTheirNavButtons()
     {
         using var site = TrailSite();
-        var window = Open();
-        CrawlSite(window, site);
+        var window = Crawled(site);
 
         Click(Named(window, "Domaine"));
         var status = Get<TextBlock>(window, "DomainExplorerStatusText");
