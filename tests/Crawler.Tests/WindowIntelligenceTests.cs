@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using ALLANIX.SEO.Crawler.Models;
+using ALLANIX.SEO.Crawler.Services;
 using Xunit;
 using static ALLANIX.SEO.Crawler.Tests.MainWindowTests;
 
@@ -14,7 +15,7 @@ namespace ALLANIX.SEO.Crawler.Tests;
 /// stand-in with an index written by the test. Every crawl of 127.0.0.1 lands in one project, so
 /// each test checks only the rows its own keywords and pages give.
 /// </summary>
-public class WindowIntelligenceTests
+public class WindowIntelligenceTests : IAsyncDisposable
 {
     private const string Trail = "chaussures trail";
     private const string Question = "comment choisir ses chaussures trail";
@@ -73,17 +74,20 @@ public class WindowIntelligenceTests
         var window = Open();
         var status = Get<TextBlock>(window, "StatusText");
         status.Text = string.Empty;
+        // Crawl files are named to the second, so a crawl started in the same second as the one
+        // before would add its pages to that crawl's file.
+        Thread.Sleep(1000 - DateTime.Now.Millisecond);
         Crawl(window, site);
         var start = Get<Button>(window, "StartButton");
         Pump(() => start.IsEnabled && status.Text!.StartsWith("Crawl terminé"));
         return window;
     }
 
-    /// <summary>Types the seeds, ticks the live SERP check and waits for the keyword analysis.</summary>
-    private static void AnalyzeKeywords(MainWindow window, params string[] seeds)
+    /// <summary>Types the seeds, ticks the live SERP check or not and waits for the keyword analysis.</summary>
+    private static void AnalyzeKeywords(MainWindow window, string[] seeds, bool liveSerp = true)
     {
         Get<TextBox>(window, "KeywordSeedsBox").Text = string.Join("\n", seeds);
-        Get<CheckBox>(window, "KeywordLiveSerpCheckBox").IsChecked = true;
+        Get<CheckBox>(window, "KeywordLiveSerpCheckBox").IsChecked = liveSerp;
         var run = Get<Button>(window, "RunKeywordIntelligenceButton");
         var status = Get<TextBlock>(window, "KeywordStatusText");
         Click(run);
@@ -119,7 +123,7 @@ public class WindowIntelligenceTests
         using var engine = Engine(site, out _);
         var window = Crawled(site);
 
-        AnalyzeKeywords(window, Trail, Question);
+        AnalyzeKeywords(window, [Trail, Question]);
 
         Assert.EndsWith("SERP native 2.", Get<TextBlock>(window, "KeywordStatusText").Text);
         Assert.Equal("2", Get<TextBlock>(window, "KeywordCountText").Text);
@@ -136,12 +140,46 @@ public class WindowIntelligenceTests
     }
 
     [AvaloniaFact]
+    public async Task KeywordSeedsComeFromTheSearchConsoleImport()
+    {
+        using var site = TrailSite();
+        using var google = new StandIn("google_api.py", "GOOGLE_API_BASE_URL", ["--site", site.Root.AbsoluteUri]);
+        await GoogleOAuthService.ImportClientSecretsAsync(Path.Combine(StandIn.StubsFolder, "google-client-secrets.json"), TestContext.Current.CancellationToken);
+        await StandIn.RunAsync("google_token.py", TestContext.Current.CancellationToken);
+        var window = Crawled(site);
+        Get<TextBox>(window, "GscPropertyBox").Text = site.Root.AbsoluteUri;
+        var gsc = Get<TextBlock>(window, "GscStatusText");
+        Click(Get<Button>(window, "ImportGscButton"));
+        Pump(() => gsc.Text!.StartsWith("GSC importé") || gsc.Text.StartsWith("Import GSC impossible"));
+
+        Click(Get<Button>(window, "SeedKeywordsFromGscButton"));
+        var queries = Items<GscOpportunityItem>(Get<DataGrid>(window, "GscOpportunitiesGrid")).Select(q => q.Query).Distinct().Order().ToList();
+        var seeds = Get<TextBox>(window, "KeywordSeedsBox").Text!.Split(Environment.NewLine);
+        Assert.Contains("audit seo", seeds);
+        Assert.Equal(queries, seeds.Order());
+        Assert.Equal($"{seeds.Length} mot(s)-clé(s) chargé(s) depuis GSC.", Get<TextBlock>(window, "KeywordStatusText").Text);
+
+        AnalyzeKeywords(window, seeds, liveSerp: false);
+        var audit = Assert.Single(Items<KeywordOpportunityItem>(Get<DataGrid>(window, "KeywordOpportunitiesGrid")), k => k.Keyword == "audit seo");
+        Assert.True(audit.SearchVolume > 0 && audit.GscImpressions == audit.SearchVolume, audit.Reason);
+        Assert.StartsWith("GSC ", audit.Reason);
+        window.Close();
+    }
+
+    /// <summary>The sign-in of the Search Console test is undone, so other tests find no Google connection.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        await GoogleOAuthService.DisconnectLocalAsync();
+        File.Delete(GoogleOAuthService.ClientSecretsPath);
+    }
+
+    [AvaloniaFact]
     public void RankTrackingTakesTheKeywordsAndASecondRunShowsTheMoves()
     {
         using var site = TrailSite();
         using var engine = Engine(site, out var index);
         var window = Crawled(site);
-        AnalyzeKeywords(window, Trail, Question);
+        AnalyzeKeywords(window, [Trail, Question]);
 
         Click(Get<Button>(window, "SeedRankFromKeywordsButton"));
         Assert.Equal([Trail, Question], Get<TextBox>(window, "RankKeywordsBox").Text!.Split(Environment.NewLine).Order());
@@ -240,7 +278,7 @@ public class WindowIntelligenceTests
         using var site = TrailSite();
         using var engine = Engine(site, out _);
         var window = Crawled(site);
-        AnalyzeKeywords(window, Question);
+        AnalyzeKeywords(window, [Question]);
 
         var status = Get<TextBlock>(window, "ContentPlannerStatusText");
         status.Text = string.Empty;
