@@ -151,6 +151,7 @@ public class WindowIntelligenceTests : IAsyncDisposable
         var gsc = Get<TextBlock>(window, "GscStatusText");
         Click(Get<Button>(window, "ImportGscButton"));
         Pump(() => gsc.Text!.StartsWith("GSC importé") || gsc.Text.StartsWith("Import GSC impossible"));
+        Assert.True(gsc.Text.StartsWith("GSC importé"), gsc.Text);
 
         Click(Get<Button>(window, "SeedKeywordsFromGscButton"));
         var queries = Items<GscOpportunityItem>(Get<DataGrid>(window, "GscOpportunitiesGrid")).Select(q => q.Query).Distinct().Order().ToList();
@@ -163,6 +164,28 @@ public class WindowIntelligenceTests : IAsyncDisposable
         var audit = Assert.Single(Items<KeywordOpportunityItem>(Get<DataGrid>(window, "KeywordOpportunitiesGrid")), k => k.Keyword == "audit seo");
         Assert.True(audit.SearchVolume > 0 && audit.GscImpressions == audit.SearchVolume, audit.Reason);
         Assert.StartsWith("GSC ", audit.Reason);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void UnreachableSearchEngineIsReportedAndTheButtonsComeBack()
+    {
+        using var site = TrailSite();
+        var window = Crawled(site);
+        Environment.SetEnvironmentVariable("SERP_ENDPOINT", $"http://127.0.0.1:{LocalSite.FreePort()}/html/");
+        try
+        {
+            Get<TextBox>(window, "KeywordSeedsBox").Text = Trail;
+            Get<CheckBox>(window, "KeywordLiveSerpCheckBox").IsChecked = true;
+            var status = Get<TextBlock>(window, "KeywordStatusText");
+            Click(Get<Button>(window, "RunKeywordIntelligenceButton"));
+            Pump(() => status.Text!.StartsWith("Keyword Intelligence impossible : "));
+            Assert.True(Get<Button>(window, "RunKeywordIntelligenceButton").IsEnabled && Get<Button>(window, "SeedKeywordsFromGscButton").IsEnabled);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SERP_ENDPOINT", null);
+        }
         window.Close();
     }
 
