@@ -489,12 +489,13 @@ public partial class MainWindow
 
     private void OpenPageFromVisualization(CrawlResult page)
     {
+        // Switches to the first tab, where the results list is shown, before selecting: the grid
+        // keeps no selection made while its tab is hidden.
+        MainTabs.SelectedIndex = 0;
         // The grid is reset to the full result list first, so the clicked page can be selected
         // even if a filter had hidden it.
         ResultsGrid.ItemsSource = _results;
         ResultsGrid.SelectedItem = page;
-        // Switches to the first tab, where the results list is shown.
-        MainTabs.SelectedIndex = 0;
         StatusText.Text = "Page sélectionnée depuis la visualisation : " + page.Url;
     }
 }
