@@ -198,8 +198,11 @@ public class WindowResultsTests
         var forensics = Items<Models.TechnicalForensicItem>("ForensicsGrid").ToList();
         Assert.Contains(forensics, f => f.Severity == "Critical" && f.Url == site.Url("/l1"));
         Assert.StartsWith($"{forensics.Count} constat(s) forensic · 2 critique(s)", summary.Text);
-        Assert.Contains(Items<Models.PerformanceLabItem>("PerformanceLabGrid"), p => p.Url == site.Url("/a"));
-        Assert.Contains(Items<Models.InternalLinkAutopilotItem>("LinkingAutopilotGrid"), l => l.TargetUrl == site.Url("/orphan"));
+        Assert.Equal(12, Items<Models.PerformanceLabItem>("PerformanceLabGrid").Count(p => p.Url.StartsWith(site.Root.AbsoluteUri)));
+        Assert.StartsWith("12 page(s) · ", window.FindControl<TextBlock>("PerformanceLabSummaryText")!.Text);
+        var linking = Items<Models.InternalLinkAutopilotItem>("LinkingAutopilotGrid").ToList();
+        Assert.Contains(linking, l => l.TargetUrl == site.Url("/orphan") && l.Action == "Ajouter");
+        Assert.Contains(linking, l => l.SourceUrl == site.Url("/") && l.TargetUrl == site.Url("/err") && l.Action == "Remplacer / supprimer");
         Assert.StartsWith(Items<object>("LinkingAutopilotGrid").Count() + " opportunité(s) de liens", window.FindControl<TextBlock>("LinkingAutopilotSummaryText")!.Text);
         window.Close();
     }
