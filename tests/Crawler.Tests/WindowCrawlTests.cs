@@ -1,8 +1,4 @@
-using System.Reflection;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Platform;
-using Avalonia.Platform.Storage;
 using Avalonia.Headless.XUnit;
 using ALLANIX.SEO.Crawler.Models;
 using ALLANIX.SEO.Crawler.Services;
@@ -15,11 +11,17 @@ namespace ALLANIX.SEO.Crawler.Tests;
 /// The crawl jobs of the window: pause, stop and resume, sessions, incremental modes, profiles,
 /// custom extraction, JavaScript rendering and the start-up worker migration. Each test starts
 /// and ends with no saved preferences and with every project's remembered crawl set back to a
-/// full STANDARD crawl, so a mode, profile or rule it leaves never reaches the next window.
+/// full STANDARD crawl, so a mode, profile or rule it leaves never reaches the next window. A
+/// crawl session file is named to the second, so each test also starts in a second no earlier
+/// crawl started in.
 /// </summary>
 public sealed class WindowCrawlTests : IDisposable
 {
-    public WindowCrawlTests() => Reset();
+    public WindowCrawlTests()
+    {
+        Reset();
+        Thread.Sleep(1000 - DateTime.Now.Millisecond);
+    }
 
     public void Dispose() => Reset();
 
@@ -103,20 +105,13 @@ public sealed class WindowCrawlTests : IDisposable
         Crawl(first, site);
         var session = first.FindControl<TextBlock>("DatabaseText")!.Text!;
         first.Close();
-        Picker.Answer(session);
-        try
-        {
-            var window = Open();
-            Click(window.FindControl<Button>("OpenSessionButton")!);
-            Until(window, () => Status(window).Text!.StartsWith("Session ouverte · 3 URL(s) · état Completed"));
-            Assert.Contains(Rows(Grid(window)), r => r.Url == site.Url("/b") && r.StatusCode == 404);
-            Assert.Equal(session, window.FindControl<TextBlock>("DatabaseText")!.Text);
-            window.Close();
-        }
-        finally
-        {
-            Picker.Answer(null);
-        }
+        var window = Open();
+        PickedFiles.Answer(window, session);
+        Click(window.FindControl<Button>("OpenSessionButton")!);
+        Until(window, () => Status(window).Text!.StartsWith("Session ouverte · 3 URL(s) · état Completed"));
+        Assert.Contains(Rows(Grid(window)), r => r.Url == site.Url("/b") && r.StatusCode == 404);
+        Assert.Equal(session, window.FindControl<TextBlock>("DatabaseText")!.Text);
+        window.Close();
     }
 
     [AvaloniaFact]
@@ -130,11 +125,7 @@ public sealed class WindowCrawlTests : IDisposable
         Click(window.FindControl<Button>("PreviewCrawlPlanButton")!);
         var plan = window.FindControl<TextBlock>("CrawlPlanPreviewText")!;
         Pump(() => plan.Text!.StartsWith("Recrawl erreurs · 1 candidate(s) connues sur 3 URL de référence"));
-        var requestsBefore = site.Requests.Count(r => r == "/a");
-        Run(window, "Recrawl erreurs terminé");
-        Assert.Equal(200, Rows(Grid(window)).Single(r => r.Url == site.Url("/b")).StatusCode);
-        Assert.Equal(3, Rows(Grid(window)).Count);
-        Assert.Equal(requestsBefore, site.Requests.Count(r => r == "/a"));
+        RecrawlOnly(window, site, "Recrawl erreurs", "/b", 3);
         window.Close();
     }
 
@@ -147,12 +138,7 @@ public sealed class WindowCrawlTests : IDisposable
         Crawl(window, site);
         site.Html("/c", "Page C", "<h1>C</h1>");
         Sitemap(site, "/", "/a", "/c");
-        var requestsBefore = site.Requests.Count(r => r == "/a");
-        Choose(window, "CrawlModeBox", "Nouvelles URL uniquement");
-        Run(window, "Nouvelles URL uniquement terminé");
-        Assert.Equal(200, Rows(Grid(window)).Single(r => r.Url == site.Url("/c")).StatusCode);
-        Assert.Equal(4, Rows(Grid(window)).Count);
-        Assert.Equal(requestsBefore, site.Requests.Count(r => r == "/a"));
+        RecrawlOnly(window, site, "Nouvelles URL uniquement", "/c", 4);
         window.Close();
     }
 
@@ -292,12 +278,20 @@ public sealed class WindowCrawlTests : IDisposable
             "<?xml version=\"1.0\"?><urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">"
             + string.Concat(paths.Select(p => $"<url><loc>{site.Url(p)}</loc></url>")) + "</urlset>", "application/xml"));
 
-    /// <summary>Clicks Start and waits until the crawl has ended with the given status.</summary>
-    private static void Run(MainWindow window, string completion)
+    /// <summary>
+    /// Starts the given incremental mode and checks that it fetched the path, now answering 200,
+    /// into a grid of the given size, without requesting /a again.
+    /// </summary>
+    private static void RecrawlOnly(MainWindow window, LocalSite site, string mode, string path, int rows)
     {
+        var requestsBefore = site.Requests.Count(r => r == "/a");
+        Choose(window, "CrawlModeBox", mode);
         var start = window.FindControl<Button>("StartButton")!;
         Click(start);
-        Until(window, () => Status(window).Text!.StartsWith(completion) && start.IsEnabled);
+        Until(window, () => Status(window).Text!.StartsWith(mode + " terminé") && start.IsEnabled);
+        Assert.Equal(200, Rows(Grid(window)).Single(r => r.Url == site.Url(path)).StatusCode);
+        Assert.Equal(rows, Rows(Grid(window)).Count);
+        Assert.Equal(requestsBefore, site.Requests.Count(r => r == "/a"));
     }
 
     private static void Wait(int milliseconds)
@@ -311,48 +305,5 @@ public sealed class WindowCrawlTests : IDisposable
     {
         try { Pump(done); }
         catch (Exception exception) { throw new Xunit.Sdk.XunitException(exception.Message + " · " + Status(window).Text); }
-    }
-
-    /// <summary>
-    /// The headless platform gives its windows no storage provider (their pickers answer nothing),
-    /// and Avalonia's storage interfaces are closed to user classes at compile time; this runtime
-    /// proxy, handed out by a provider factory registered for the windows opened afterwards,
-    /// answers the open-file picker with one local file.
-    /// </summary>
-    public class Picker : DispatchProxy
-    {
-        private string _path = string.Empty;
-
-        /// <summary>The locator's setter is not public in this Avalonia, so it is reached by reflection.</summary>
-        public static void Answer(string? path)
-        {
-            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-            var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable", all)!.GetValue(null)!;
-            var helper = locator.GetType().GetMethod("Bind", all)!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
-            helper.GetType().GetMethods(all).Single(m => m.Name == "ToConstant" && m.IsGenericMethodDefinition)
-                .MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(helper, [path is null ? null : new Factory(path)]);
-        }
-
-        private static T Create<T>(string path)
-        {
-            var proxy = DispatchProxy.Create<T, Picker>();
-            ((Picker)(object)proxy!)._path = path;
-            return proxy;
-        }
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
-        {
-            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([Create<IStorageFile>(_path)]),
-            "get_CanOpen" => true,
-            "get_Path" => new Uri(_path),
-            "get_Name" => Path.GetFileName(_path),
-            "Dispose" => null,
-            _ => throw new NotSupportedException(method.Name)
-        };
-
-        private sealed class Factory(string path) : IStorageProviderFactory
-        {
-            public IStorageProvider CreateProvider(TopLevel topLevel) => Create<IStorageProvider>(path);
-        }
     }
 }
