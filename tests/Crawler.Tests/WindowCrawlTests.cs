@@ -44,12 +44,8 @@ public sealed class WindowCrawlTests : IDisposable
     public void PauseThenResumeLetsTheCrawlComplete()
     {
         using var site = Site();
-        var window = Open();
-        Box(window, "DelayBox").Text = "300";
-        Box(window, "ConcurrencyBox").Text = "1";
-        Box(window, "StartUrlBox").Text = site.Root.AbsoluteUri;
+        var window = StartSlowCrawl(site);
         var pause = window.FindControl<Button>("PauseButton")!;
-        Click(window.FindControl<Button>("StartButton")!);
         Pump(() => pause.IsEnabled);
         Click(pause);
         Assert.Equal("▶ Reprendre", pause.Content);
@@ -70,12 +66,8 @@ public sealed class WindowCrawlTests : IDisposable
     public void StoppedCrawlIsFoundAtStartUpAndResumedToCompletion()
     {
         using var site = Site();
-        var window = Open();
-        Box(window, "DelayBox").Text = "400";
-        Box(window, "ConcurrencyBox").Text = "1";
-        Box(window, "StartUrlBox").Text = site.Root.AbsoluteUri;
+        var window = StartSlowCrawl(site);
         var resume = window.FindControl<Button>("ResumeSessionButton")!;
-        Click(window.FindControl<Button>("StartButton")!);
         Pump(() => Rows(Grid(window)).Count > 0);
         Click(window.FindControl<Button>("StopButton")!);
         Until(window, () => Status(window).Text!.StartsWith("Crawl arrêté proprement") && resume.IsEnabled);
@@ -259,6 +251,17 @@ public sealed class WindowCrawlTests : IDisposable
         Assert.StartsWith("Workers réduits à 50 % au démarrage", queue.Text);
         Assert.Equal(8, PreferencesService.Load().Concurrency);
         window.Close();
+    }
+
+    /// <summary>Opens a window and starts a crawl of the site with one worker and 300 ms between requests.</summary>
+    private static MainWindow StartSlowCrawl(LocalSite site)
+    {
+        var window = Open();
+        Box(window, "DelayBox").Text = "300";
+        Box(window, "ConcurrencyBox").Text = "1";
+        Box(window, "StartUrlBox").Text = site.Root.AbsoluteUri;
+        Click(window.FindControl<Button>("StartButton")!);
+        return window;
     }
 
     private static TextBox Box(Window window, string name) => window.FindControl<TextBox>(name)!;
