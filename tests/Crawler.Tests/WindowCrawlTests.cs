@@ -12,21 +12,18 @@ namespace ALLANIX.SEO.Crawler.Tests;
 /// custom extraction, JavaScript rendering and the start-up worker migration. Each test starts
 /// and ends with no saved preferences and with every project's remembered crawl set back to a
 /// full STANDARD crawl, so a mode, profile or rule it leaves never reaches the next window. A
-/// crawl session file is named to the second, so each test also starts in a second no earlier
-/// crawl started in.
+/// crawl session file is named to the second, so each test also starts and ends in a second no
+/// other test's crawl starts in.
 /// </summary>
 public sealed class WindowCrawlTests : IDisposable
 {
-    public WindowCrawlTests()
-    {
-        Reset();
-        Thread.Sleep(1000 - DateTime.Now.Millisecond);
-    }
+    public WindowCrawlTests() => Reset();
 
     public void Dispose() => Reset();
 
     private static void Reset()
     {
+        Thread.Sleep(1000 - DateTime.Now.Millisecond);
         File.Delete(PreferencesService.PreferencesPath);
         Task.Run(async () =>
         {
