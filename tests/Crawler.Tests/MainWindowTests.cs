@@ -110,9 +110,14 @@ public class MainWindowTests
         .Html("/", "Accueil", "<h1>Accueil</h1><a href=\"/a\">A</a> <a href=\"/b\">B</a>")
         .Html("/a", "Page A", "<h1>A</h1><a href=\"/\">Accueil</a>");
 
-    /// <summary>Types the site into StartUrlBox, clicks Start and waits until the crawl has ended.</summary>
+    /// <summary>
+    /// Types the site into StartUrlBox, clicks Start and waits until the crawl has ended. Session
+    /// files are named to the second, so the crawl starts in a fresh second and never writes into
+    /// the previous crawl's file.
+    /// </summary>
     internal static DataGrid Crawl(MainWindow window, LocalSite site)
     {
+        NextSecond();
         window.FindControl<TextBox>("StartUrlBox")!.Text = site.Root.AbsoluteUri;
         var start = window.FindControl<Button>("StartButton")!;
         var database = window.FindControl<TextBlock>("DatabaseText")!;
@@ -135,6 +140,8 @@ public class MainWindowTests
         Pump(() => !string.IsNullOrEmpty(database.Text));
         return window;
     }
+
+    internal static void NextSecond() => Thread.Sleep(1000 - DateTime.Now.Millisecond);
 
     internal static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 

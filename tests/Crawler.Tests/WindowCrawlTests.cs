@@ -23,7 +23,7 @@ public sealed class WindowCrawlTests : IDisposable
 
     private static void Reset()
     {
-        Thread.Sleep(1000 - DateTime.Now.Millisecond);
+        NextSecond();
         File.Delete(PreferencesService.PreferencesPath);
         Task.Run(async () =>
         {

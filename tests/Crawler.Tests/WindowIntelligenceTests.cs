@@ -74,9 +74,6 @@ public class WindowIntelligenceTests : IAsyncDisposable
         var window = Open();
         var status = Get<TextBlock>(window, "StatusText");
         status.Text = string.Empty;
-        // Crawl files are named to the second, so a crawl started in the same second as the one
-        // before would add its pages to that crawl's file.
-        Thread.Sleep(1000 - DateTime.Now.Millisecond);
         Crawl(window, site);
         var start = Get<Button>(window, "StartButton");
         Pump(() => start.IsEnabled && status.Text!.StartsWith("Crawl terminé"));

@@ -191,7 +191,6 @@ public class WindowOperationsTests
         using var site = Site();
         var window = Open();
         Crawl(window, other);
-        NextSecond();
         Crawl(window, site);
         var box = window.FindControl<ComboBox>("ProjectBox")!;
         var tab = Tab(window, "CommandCenterTab");
@@ -225,7 +224,6 @@ public class WindowOperationsTests
         var window = Open();
         Crawl(window, site);
         site.Html("/", "Accueil du site", "<h1>Accueil</h1><a href=\"/a\">A</a> <a href=\"/c\">C</a> <a href=\"/d\">D</a>").Html("/d", "Page D du site", "<h1>D</h1>");
-        NextSecond();
         Crawl(window, site);
         var tab = Tab(window, "ContinuousSeoTab");
         var grid = window.FindControl<DataGrid>("ContinuousOpportunitiesGrid")!;
@@ -245,7 +243,6 @@ public class WindowOperationsTests
         var window = Open();
         Crawl(window, site);
         site.Html("/", "Accueil du site", "<h1>Accueil</h1><a href=\"/a\">A</a>");
-        NextSecond();
         Crawl(window, site);
         var tab = Tab(window, "ReportingTab");
         window.FindControl<CheckBox>("ReportPdfCheckBox")!.IsChecked = true;
@@ -266,16 +263,6 @@ public class WindowOperationsTests
         Pump(() => changes.ContextMenu!.IsOpen);
         changes.ContextMenu!.Close();
         window.Close();
-    }
-
-    /// <summary>
-    /// Waits for the next second: a crawl session file is named to the second, so a crawl started
-    /// in the same second as the previous one would write into its session.
-    /// </summary>
-    private static void NextSecond()
-    {
-        var second = DateTime.Now.ToString("yyyyMMddHHmmss");
-        Pump(() => DateTime.Now.ToString("yyyyMMddHHmmss") != second);
     }
 
     /// <summary>Home links to /a and /c; each page has a title and a heading.</summary>
