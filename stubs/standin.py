@@ -9,6 +9,9 @@ import json
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
+    # Every reply carries its Content-Length, so connections stay open between requests; with
+    # HTTP/1.0 closes, .NET's client saw some concurrent requests end before their response.
+    protocol_version = "HTTP/1.1"
     options = None  # the parsed command line, set by serve()
 
     def reply(self, status, body, content_type):
