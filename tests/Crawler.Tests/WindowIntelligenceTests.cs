@@ -11,9 +11,8 @@ namespace ALLANIX.SEO.Crawler.Tests;
 
 /// <summary>
 /// The keyword, rank, competitor, content, planner, workspace, domain and AEO jobs, each run from
-/// the real MainWindow on a site served on 127.0.0.1 and, for live results, on the search
-/// stand-in with an index written by the test. Every crawl of 127.0.0.1 lands in one project, so
-/// each test checks only the rows its own keywords and pages give.
+/// the real MainWindow on a site served on a loopback address of its own (so a project of its
+/// own) and, for live results, on the search stand-in with an index written by the test.
 /// </summary>
 public class WindowIntelligenceTests : IAsyncDisposable
 {
@@ -51,8 +50,14 @@ public class WindowIntelligenceTests : IAsyncDisposable
         return new("search_engine.py", "SERP_ENDPOINT", ["--index", index], "/html/");
     }
 
-    /// <summary>Home, a trail shoe page and a jacket page; "homme" is in two titles.</summary>
-    private static LocalSite TrailSite(int port = 0) => new LocalSite(port: port)
+    private static int _lastHost = 30;
+
+    /// <summary>
+    /// Home, a trail shoe page and a jacket page; "homme" is in two titles. Each site has a
+    /// loopback address of its own, so it gets a project of its own (projects are keyed by host)
+    /// and no other test's keywords reach it.
+    /// </summary>
+    private static LocalSite TrailSite(int port = 0) => new LocalSite("127.0.0." + Interlocked.Increment(ref _lastHost), port)
         .Html("/", "Accueil boutique", "<h1>Accueil</h1><a href=\"/chaussures\">Chaussures</a> <a href=\"/vestes\">Vestes</a>")
         .Html("/chaussures", "Chaussures trail homme", "<h1>Chaussures trail</h1><h2>Modèles</h2><p>Des chaussures pour courir en montagne.</p><a href=\"/\">Accueil</a>")
         .Html("/vestes", "Vestes homme", "<h1>Vestes</h1><a href=\"/\">Accueil</a>");
@@ -240,7 +245,7 @@ public class WindowIntelligenceTests : IAsyncDisposable
         var domains = Items<CompetitorDomainItem>(domainsGrid);
         var rando = Assert.Single(domains, d => d.Domain == "www.rando.example");
         Assert.Contains(domains, d => d.Domain == "www.magasin-sport.example");
-        Assert.DoesNotContain(domains, d => d.Domain == "127.0.0.1");
+        Assert.DoesNotContain(domains, d => d.Domain == site.Root.Host);
         Assert.NotEqual(0, rando.ShareOfVoice);
         Assert.Equal(rando.ShareOfVoiceLabel, Cell(domainsGrid, "Part de voix", rando));
         Assert.EndsWith("%", Get<TextBlock>(window, "CompetitorSovText").Text);
