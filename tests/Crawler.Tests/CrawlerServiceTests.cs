@@ -44,6 +44,9 @@ public class CrawlerServiceTests
     public async Task FullCrawlFillsTheRowsAndCompletesTheSession()
     {
         using var site = Site();
+        // A new session file is named to the second: start in a fresh one so no earlier crawl's
+        // file is continued.
+        MainWindowTests.NextSecond();
         var (rows, path) = await CrawlAsync(site, new CrawlSettings(), null, Token);
 
         Assert.Equal(200, rows[site.Url("/")].StatusCode);
