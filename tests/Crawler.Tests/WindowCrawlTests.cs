@@ -169,7 +169,7 @@ public sealed class WindowCrawlTests : IDisposable
         Assert.Equal("7", Box(window, "ConcurrencyBox").Text);
         Click(window.FindControl<Button>("DeleteCrawlProfileButton")!);
         Assert.Equal("STANDARD", (profiles.SelectedItem as CrawlProfileDefinition)?.Name);
-        Assert.DoesNotContain(PreferencesService.Load().CrawlProfiles, p => p.Name == "Boutique");
+        Assert.DoesNotContain(PreferencesService.Load().CrawlProfiles!, p => p.Name == "Boutique");
         window.Close();
     }
 
@@ -200,7 +200,7 @@ public sealed class WindowCrawlTests : IDisposable
         Assert.Equal("Prix", Assert.Single(rules.Items.OfType<CustomExtractionRule>()).Name);
         Click(window.FindControl<Button>("ClearExtractionsButton")!);
         Assert.Empty(rules.Items);
-        Assert.Empty(PreferencesService.Load().CustomExtractionRules);
+        Assert.Empty(PreferencesService.Load().CustomExtractionRules!);
         window.Close();
     }
 
