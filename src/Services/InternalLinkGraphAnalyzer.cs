@@ -15,7 +15,7 @@ public static class InternalLinkGraphAnalyzer
 
     public static IReadOnlyList<LinkRecommendation> Apply(IReadOnlyCollection<CrawlResult> results, string rootUrl, IReadOnlyDictionary<string, List<string>> graph)
     {
-        // Only indexable-looking HTML pages with a 2xx status take part; links to redirects or
+        // Only HTML pages with a 2xx status take part; links to redirects or
         // errors carry no authority.
         var pages = results.Where(r => r.IsHtml && r.StatusCode is >= 200 and < 300).ToList();
         foreach (var result in results)
