@@ -126,7 +126,11 @@ public class MainWindowTests
         return window.FindControl<DataGrid>("ResultsGrid")!;
     }
 
-    internal static List<CrawlResult> Rows(DataGrid grid) => ((IEnumerable<CrawlResult>)grid.ItemsSource!).ToList();
+    internal static List<CrawlResult> Rows(DataGrid grid) => Items<CrawlResult>(grid);
+
+    internal static List<T> Items<T>(DataGrid grid) => ((IEnumerable<T>)grid.ItemsSource!).ToList();
+
+    internal static T Get<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
 
     internal static Button Named(Window window, string content) =>
         window.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, content));

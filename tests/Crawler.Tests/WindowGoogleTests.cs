@@ -35,8 +35,6 @@ public class WindowGoogleTests : IAsyncDisposable
 
     private static StandIn GoogleApi(LocalSite site) => new("google_api.py", "GOOGLE_API_BASE_URL", ["--site", site.Root.AbsoluteUri]);
 
-    private static T Get<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
-
     private static string? Text(Window window, string name) => Get<TextBlock>(window, name).Text;
 
     /// <summary>

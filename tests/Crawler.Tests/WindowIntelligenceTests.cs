@@ -66,10 +66,6 @@ public class WindowIntelligenceTests : IAsyncDisposable
     private static Button InTab(Window window, string tab, string content) =>
         Get<TabItem>(window, tab).GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, content));
 
-    private static List<T> Items<T>(DataGrid grid) => ((IEnumerable<T>)grid.ItemsSource!).ToList();
-
-    private static T Get<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
-
     /// <summary>
     /// Opens the window, crawls the site and waits for this crawl's own end: the window may open on an earlier
     /// session, whose path already fills the box MainWindowTests.Crawl waits on.

@@ -283,5 +283,4 @@ public class WindowOperationsTests
     private static Button In(TabItem tab, string content) =>
         tab.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, content));
 
-    private static List<T> Items<T>(DataGrid grid) => ((IEnumerable<T>)grid.ItemsSource!).ToList();
 }
