@@ -2,6 +2,7 @@ using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using ALLANIX.SEO.Crawler.Models;
 using ALLANIX.SEO.Crawler.Services;
 using Xunit;
@@ -162,6 +163,13 @@ public class WindowIntelligenceTests : IAsyncDisposable
         var audit = Assert.Single(Items<KeywordOpportunityItem>(Get<DataGrid>(window, "KeywordOpportunitiesGrid")), k => k.Keyword == "audit seo");
         Assert.True(audit.SearchVolume > 0 && audit.GscImpressions == audit.SearchVolume, audit.Reason);
         Assert.StartsWith("GSC ", audit.Reason);
+
+        // At the window's own size, each of the tab's three grids shows rows under the figures.
+        Get<TabControl>(window, "MainTabs").SelectedItem = Get<TabItem>(window, "KeywordIntelligenceTab");
+        Click(Named(window, "Découvrir"));
+        window.UpdateLayout();
+        Assert.All(new[] { "KeywordOpportunitiesGrid", "GscOpportunitiesGrid", "KeywordDiscoveryGrid" }, name =>
+            Assert.True(Get<DataGrid>(window, name).GetVisualDescendants().OfType<DataGridRow>().Count() >= 2, name));
         window.Close();
     }
 
