@@ -279,9 +279,8 @@ public partial class MainWindow
             LinkGraphCanvas.Width,
             LinkGraphCanvas.Height);
 
-        // ToDictionary throws on two layout pages whose URLs differ only by case, so the selection
-        // must already hold one entry per URL under that comparison.
-        var byUrl = layout.ToDictionary(x => x.Page.Url, StringComparer.OrdinalIgnoreCase);
+        // Of two layout pages whose URLs differ only by case, the first one takes the edges.
+        var byUrl = layout.DistinctBy(x => x.Page.Url, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Page.Url, StringComparer.OrdinalIgnoreCase);
         var lineBrush = new SolidColorBrush(Color.Parse("#33475C"));
         var rendered = 0;
 

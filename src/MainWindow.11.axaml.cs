@@ -86,7 +86,7 @@ public partial class MainWindow : Window
                 ContinuousSummary = _continuousSummary,
                 ContinuousOpportunities = _continuousOpportunities.ToList()
             };
-            _lastReportOutputFolder = ExecutiveReportService.DefaultOutputFolder(_activeProject.Domain);
+            _lastReportOutputFolder = ExecutiveReportService.DefaultOutputFolder(context.Project.Domain);
             ReportOutputFolderText.Text = $"Dossier : {_lastReportOutputFolder}";
             ReportingStatusText.Text = "Génération du rapport…";
             // Each selected format may yield files; the count reported below is of files, while
@@ -96,17 +96,18 @@ public partial class MainWindow : Window
             var formats = string.Join(" + ", files.Select(x => System.IO.Path.GetExtension(x).TrimStart('.').ToUpperInvariant()).Distinct());
             var run = new ExecutiveReportRun
             {
-                ProjectId = _activeProject.Id,
+                ProjectId = context.Project.Id,
                 GeneratedAt = DateTimeOffset.Now,
                 Formats = formats,
                 OutputFolder = _lastReportOutputFolder,
-                Summary = $"SEO {_currentProjectSnapshot?.SeoHealthScore:0}/100 · {_dailyActions.Count:N0} action(s) · {_continuousOpportunities.Count:N0} signal(aux) continu(s)"
+                Summary = $"SEO {context.CurrentSnapshot?.SeoHealthScore:0}/100 · {context.DailyActions.Count:N0} action(s) · {context.ContinuousOpportunities.Count:N0} signal(aux) continu(s)"
             };
             // The stored id is assigned before the run is inserted into the history, so the list
             // never shows a run without its id.
             run.Id = await _projectStore.SaveExecutiveReportRunAsync(run);
-            // Inserting at index zero keeps the report history newest first.
-            _reportHistory.Insert(0, run);
+            // Inserting at index zero keeps the report history newest first; the run of a project
+            // left during the export is saved but not shown in the new project's history.
+            if (_activeProject?.Id == run.ProjectId) _reportHistory.Insert(0, run);
             ReportingStatusText.Text = $"Rapport généré · {formats} · {files.Count:N0} fichier(s).";
             StatusText.Text = ReportingStatusText.Text;
         }

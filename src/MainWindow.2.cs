@@ -137,7 +137,16 @@ public partial class MainWindow
         // store rather than from cached analyses.
         _operationsLoadedProjectId = null;
         _intelligenceCache.Clear();
-        await EnsureOperationsCenterLoadedAsync(force:true);
+        try
+        {
+            await EnsureOperationsCenterLoadedAsync(force:true);
+        }
+        catch (Exception ex)
+        {
+            // The handler is async void, so a failing query or analysis is shown here instead of
+            // escaping to the UI thread.
+            OperationsStatusText.Text = "Actualisation impossible : " + ex.Message;
+        }
     }
 
     private async void RefreshGscPeriodComparisonButton_OnClick(object? sender, RoutedEventArgs e)
@@ -168,9 +177,9 @@ public partial class MainWindow
                 var rows = await SearchConsoleApiClient.QueryAsync(serviceRuntime,property,end.AddDays(-(days-1)),end,["date"],10000);
                 double clicks=rows.Sum(r=>r.Clicks),imp=rows.Sum(r=>r.Impressions);
                 // Position is averaged weighted by impressions, with each row counting at least
-                // once so zero-impression rows still add weight. Example: rows at position 3 with
-                // 100 impressions and position 10 with 300 give (300+3000)/400 = 8.25.
-                double pos = imp>0 ? rows.Sum(r=>r.Position*Math.Max(1,r.Impressions))/imp : 0;
+                // once on both sides so zero-impression rows still add weight. Example: rows at
+                // position 3 with 100 impressions and position 10 with 300 give (300+3000)/400 = 8.25.
+                double pos = imp>0 ? rows.Sum(r=>r.Position*Math.Max(1,r.Impressions))/rows.Sum(r=>Math.Max(1,r.Impressions)) : 0;
                 return (days,clicks,imp,imp>0 ? clicks/imp : 0,pos);
             }
             // If any of the three periods fails, the whole comparison fails and the catch shows a

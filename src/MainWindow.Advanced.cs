@@ -109,7 +109,8 @@ public partial class MainWindow
         // The loaded id is recorded only after the await completes, so a call that throws before
         // this line leaves the flag unset and the next tab opening retries.
         // RefreshFoundationIntelligenceAsync catches its own errors, though, so an analysis
-        // failure still marks the project as loaded.
+        // failure still marks the project as loaded. A project left during the load is not.
+        if (_activeProject?.Id != projectId) return;
         _foundationLoadedProjectId = projectId;
         RefreshSeoIntelligenceDashboard(_currentProjectSnapshot);
         WriteStartupTiming($"Foundation chargée pour projet {projectId}");
@@ -178,6 +179,8 @@ public partial class MainWindow
                 current.SessionPath,
                 previous?.SessionPath,
                 Array.Empty<LinkRecommendation>());
+            // The results of a project left during the analysis are dropped.
+            if (_activeProject?.Id != project.Id) return;
 
             foreach (var item in result.Backlinks) _foundationBacklinks.Add(item);
             foreach (var item in result.Content) _foundationContent.Add(item);

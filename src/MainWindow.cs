@@ -249,10 +249,8 @@ public partial class MainWindow : Window
                 try
                 {
                     var previousData = await SessionLoader.LoadAsync(previous.SessionPath);
-                    // ToDictionary throws if two pages differ only by letter case. The catch below
-                    // absorbs that, so the Smart plan then continues without the ranking-drop
-                    // signal.
-                    var previousByUrl = previousData.Pages.ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
+                    // Of two pages that differ only by letter case, the first one is compared.
+                    var previousByUrl = previousData.Pages.DistinctBy(x => x.Url, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
                     // Only pages with at least 20 impressions and a real position are compared, so
                     // low-traffic noise does not add seeds.
                     foreach (var page in baseline.Pages.Where(x => x.HasSearchConsoleData && x.GscImpressions >= 20 && x.GscPosition > 0))

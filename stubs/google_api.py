@@ -16,7 +16,7 @@ time and bytes, simulates Lighthouse's network and CPU throttling for the strate
 metrics on Lighthouse's log-normal curves; accessibility, best practices and SEO are the share of
 their checks the page passes.
 
-    python3 stubs/google_api.py --site http://127.0.0.1:8080/ [--port 8701]
+    python3 stubs/google_api.py --site http://127.0.0.1:8080/ [--other-site sc-domain:example.org] [--port 8701]
 """
 import argparse
 import csv
@@ -302,7 +302,7 @@ class HandlerImpl(Handler):
         elif not self.authorized():
             pass
         elif url.path == "/webmasters/v3/sites":
-            self.reply_json(200, {"siteEntry": [{"siteUrl": self.options.site, "permissionLevel": "siteOwner"}]})
+            self.reply_json(200, {"siteEntry": [{"siteUrl": site, "permissionLevel": "siteOwner"} for site in self.options.other_site + [self.options.site]]})
         else:
             self.reply_json(200, {"accountSummaries": [{"name": "accountSummaries/1", "account": "accounts/1", "displayName": name,
                                                         "propertySummaries": [{"property": "properties/" + self.options.property, "displayName": name}]}]})
@@ -328,6 +328,7 @@ ANALYTICS_ROWS = read_rows("analytics_rows.csv")
 if __name__ == "__main__":
     parser = argparse.ArgumentParser(prog="google_api.py", description=__doc__.splitlines()[0])
     parser.add_argument("--site", required=True, help="the Search Console property and GA4 site the data rows belong to")
+    parser.add_argument("--other-site", action="append", default=[], help="another Search Console property of the account, listed before --site")
     parser.add_argument("--property", default="400000001", help="the GA4 property id")
     parser.add_argument("--token", default="stand-in-access-token", help="the bearer token accepted")
     serve(HandlerImpl, parser, 8701)

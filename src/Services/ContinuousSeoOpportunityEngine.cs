@@ -59,9 +59,10 @@ public static class ContinuousSeoOpportunityEngine
                         string.Empty, 45, "Absente de N-1 et présente dans le dernier snapshot.",
                         "Vérifier indexabilité, maillage et présence sitemap si la page doit être indexée.", "Crawl N/N-1");
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                // Crawl comparison failure should not block opportunity scoring.
+                // Crawl comparison failure should not block opportunity scoring; a cancellation
+                // still ends the run.
             }
         }
 

@@ -209,7 +209,7 @@ public static class ExecutiveReportService
         ws.SheetView.FreezeRows(1);
         // Column widths are fitted to content but held between 8 and 60, so long URLs or evidence
         // texts cannot make a column unusably wide.
-        ws.Columns().AdjustToContents(8, 60);
+        ws.Columns().AdjustToContents(8d, 60d);
     }
 
     private static void SetCell(IXLCell cell, object? value)

@@ -27,11 +27,10 @@ public static class GraphExporter
         var graphPath = Path.Combine(desktop, $"ALLANIX-Internal-Link-Graph-{stamp}.graphml");
         var recPath = Path.Combine(desktop, $"ALLANIX-Link-Recommendations-{stamp}.csv");
 
-        // Only HTML pages with a 2xx status become nodes; edges to any other URL are dropped
-        // further down.
-        var nodes = results.Where(x => x.IsHtml && (x.StatusCode is >= 200 and < 300)).ToList();
-        // Node ids follow list order (n0, n1, ...), and URLs are matched case-insensitively; two
-        // results whose URLs differ only by case make ToDictionary throw.
+        // Only HTML pages with a 2xx status become nodes, once per URL ignoring case; edges to any
+        // other URL are dropped further down.
+        var nodes = results.Where(x => x.IsHtml && (x.StatusCode is >= 200 and < 300)).DistinctBy(x => x.Url, StringComparer.OrdinalIgnoreCase).ToList();
+        // Node ids follow list order (n0, n1, ...), and URLs are matched case-insensitively.
         var ids = nodes.Select((node, index) => (node.Url, Id: $"n{index}")).ToDictionary(x => x.Url, x => x.Id, StringComparer.OrdinalIgnoreCase);
 
         // UTF-8 without a byte-order mark for the XML; Async must be true or the Write*Async calls

@@ -18,9 +18,8 @@ public static class InternalLinkAutopilotAnalyzer
         IReadOnlyCollection<LinkRecommendation> recommendations,
         IReadOnlyCollection<LinkRecord>? observedLinks = null)
     {
-        // ToDictionary throws on two pages whose URLs differ only by case, so page URLs must be
-        // unique ignoring case.
-        var pageMap = pages.ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
+        // Of two pages whose URLs differ only by case, the first one is the one looked up.
+        var pageMap = pages.DistinctBy(x => x.Url, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
         var queue = new List<InternalLinkAutopilotItem>();
         foreach (LinkRecommendation r in recommendations.OrderByDescending(x => x.Score).Take(1500))
         {

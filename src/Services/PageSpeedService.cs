@@ -93,7 +93,9 @@ public static class PageSpeedService
                 loadingExperience.ValueKind == JsonValueKind.Object && loadingExperience.TryGetProperty("origin_fallback", out var origin) && origin.ValueKind == JsonValueKind.True,
                 RuntimeError(lighthouse));
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        // The client's own timeout also ends as a cancellation, which is only rethrown when the
+        // caller asked for it.
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return Empty(url, strategy, ex.Message);
         }

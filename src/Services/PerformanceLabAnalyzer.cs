@@ -7,8 +7,8 @@ public static class PerformanceLabAnalyzer
     public static List<PerformanceLabItem> Build(IReadOnlyCollection<CrawlResult> pages, IReadOnlyCollection<CrawlResult>? previousPages = null)
     {
         // A missing previous crawl gives an empty lookup, so every regression check below is
-        // skipped; duplicate URLs ignoring case make ToDictionary throw.
-        var previous = (previousPages ?? Array.Empty<CrawlResult>()).ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
+        // skipped; of URLs that differ only by case, the first one is kept.
+        var previous = (previousPages ?? Array.Empty<CrawlResult>()).DistinctBy(x => x.Url, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
         var labs = pages
             .Where(x => x.IsHtml && x.StatusCode is >= 200 and < 300)
             .Select(p =>

@@ -12,7 +12,7 @@ public static class ProductionHardeningService
     public static async Task<List<DiagnosticCheckItem>> RunAsync(string intelligenceDbPath, string? sessionDbPath, CancellationToken cancellationToken = default)
     {
         var items = new List<DiagnosticCheckItem>();
-        var process = System.Diagnostics.Process.GetCurrentProcess();
+        using var process = System.Diagnostics.Process.GetCurrentProcess();
         // Above roughly 1.5 GB of working set the status becomes "Attention".
         items.Add(new DiagnosticCheckItem { Category = "Système", Check = "Mémoire ALLANIX", Status = process.WorkingSet64 < 1_500_000_000 ? "OK" : "Attention", Details = $"{process.WorkingSet64 / 1024d / 1024d:0} MB utilisés", Action = "Fermer les vues lourdes ou réduire Chromium/concurrence si la mémoire continue à monter." });
         items.Add(new DiagnosticCheckItem { Category = "Système", Check = ".NET", Status = "OK", Details = $"Runtime {Environment.Version} · {Environment.ProcessorCount} CPU logique(s) · {(Environment.Is64BitProcess ? "x64" : "x86")}", Action = string.Empty });
@@ -46,8 +46,9 @@ public static class ProductionHardeningService
         if (string.IsNullOrWhiteSpace(databasePath) || !File.Exists(databasePath)) return "Base introuvable.";
         var backup = databasePath + ".bak-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
         // overwrite is false: a second repair in the same second throws because the backup name
-        // already exists.
+        // already exists. Committed data not yet checkpointed is in the WAL file, copied beside.
         File.Copy(databasePath, backup, false);
+        if (File.Exists(databasePath + "-wal")) File.Copy(databasePath + "-wal", backup + "-wal", false);
         await using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databasePath }.ToString());
         await connection.OpenAsync(cancellationToken);
         // Checkpoint first so WAL content reaches the main file before REINDEX and VACUUM rebuild

@@ -185,15 +185,17 @@ public sealed class RobotsTxtService
 
         var parts = pattern.Split('*');
         var index = 0;
-        foreach (var part in parts)
+        for (var i = 0; i < parts.Length; i++)
         {
+            var part = parts[i];
             if (part.Length == 0)
             {
                 continue;
             }
 
-            var found = target.IndexOf(part, index, StringComparison.Ordinal);
-            if (found < 0)
+            // With "$", the last piece is matched at its last place, where the end anchor can hold.
+            var found = anchored && i == parts.Length - 1 ? target.LastIndexOf(part, StringComparison.Ordinal) : target.IndexOf(part, index, StringComparison.Ordinal);
+            if (found < index)
             {
                 return false;
             }

@@ -117,9 +117,9 @@ public static class SessionLoader
         if (!await TableExistsAsync(connection, "RenderingDetails", cancellationToken))
             return;
 
-        // ToDictionary throws if two pages share a Url differing only by case, or repeat one; the
-        // Pages loader does not deduplicate, so a session holding such duplicates fails here.
-        var byUrl = pages.ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
+        // The Pages loader does not deduplicate, so of two pages whose Urls differ only by case the
+        // first one takes the details.
+        var byUrl = pages.DistinctBy(x => x.Url, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
         await using var cmd = connection.CreateCommand();
         cmd.CommandText = "SELECT * FROM RenderingDetails;";
         await using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
@@ -161,7 +161,7 @@ public static class SessionLoader
         if (!await TableExistsAsync(connection, "CustomExtractions", cancellationToken))
             return;
 
-        var byUrl = pages.ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
+        var byUrl = pages.DistinctBy(x => x.Url, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
         await using var cmd = connection.CreateCommand();
         cmd.CommandText = """
             SELECT Url, RuleName, RuleType, Query, MatchCount, Value, Error
@@ -224,7 +224,7 @@ public static class SessionLoader
         if (!await TableExistsAsync(connection, "ExternalMetrics", cancellationToken))
             return; // base antérieure : métriques externes absentes
 
-        var byUrl = pages.ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
+        var byUrl = pages.DistinctBy(x => x.Url, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
         await using var cmd = connection.CreateCommand();
         cmd.CommandText = "SELECT * FROM ExternalMetrics;";
         await using var reader = await cmd.ExecuteReaderAsync(cancellationToken);

@@ -6,9 +6,8 @@ public static class TechnicalSeoForensicsAnalyzer
     public static List<TechnicalForensicItem> Build(IReadOnlyCollection<CrawlResult> pages, IReadOnlyCollection<HreflangRecord>? hreflangs = null)
     {
         var items = new List<TechnicalForensicItem>();
-        // ToDictionary throws on URLs that differ only by case, so pages must hold each URL once
-        // under case-insensitive comparison.
-        var byUrl = pages.ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
+        // Of URLs that differ only by case, the first page is the one looked up.
+        var byUrl = pages.DistinctBy(x => x.Url, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
 
         foreach (var p in pages)
         {

@@ -11,19 +11,20 @@ public class CrawlerServiceTests
 
     /// <summary>
     /// Home links to /a, /b, a redirect, a 404, a robots-blocked page and an external site; /a and
-    /// /b share a title; /orphan is only in the sitemap.
+    /// /b share a title; /orphan is only in the sitemap; /c links to a feed that an end-anchored
+    /// rule blocks.
     /// </summary>
     private static LocalSite Site()
     {
         var site = new LocalSite();
         return site
-            .Add("/robots.txt", new LocalSite.Page(200, $"User-agent: *\nDisallow: /private\nSitemap: {site.Url("/sitemap.xml")}", "text/plain"))
+            .Add("/robots.txt", new LocalSite.Page(200, $"User-agent: *\nDisallow: /private\nDisallow: /*/feed/$\nSitemap: {site.Url("/sitemap.xml")}", "text/plain"))
             .Add("/sitemap.xml", new LocalSite.Page(200, $"<?xml version=\"1.0\"?><urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\"><url><loc>{site.Url("/")}</loc></url><url><loc>{site.Url("/orphan")}</loc></url></urlset>", "application/xml"))
             .Html("/", "Accueil", "<h1>Accueil</h1><a href=\"/a\">A</a><a href=\"/b\">B</a><a href=\"/old\">Ancienne</a><a href=\"/missing\">Absente</a><a href=\"/private/x\">Privée</a><a href=\"http://example.invalid/\">Externe</a>")
             .Html("/a", "Doublon", "<a href=\"/\">Accueil</a>")
             .Html("/b", "Doublon", "<a href=\"/c\">C</a>")
             .Redirect("/old", "/c")
-            .Html("/c", "Page C", "<p>c</p>")
+            .Html("/c", "Page C", "<p>c</p><a href=\"/blog/feed/comments/feed/\">Flux</a>")
             .Html("/orphan", "Orpheline", "<p>seule</p>");
     }
 
@@ -60,14 +61,16 @@ public class CrawlerServiceTests
         Assert.True(rows[site.Url("/private/x")].BlockedByRobots);
         Assert.Equal("Disallow: /private", rows[site.Url("/private/x")].RobotsMatchedRule);
         Assert.DoesNotContain("/private/x", site.Requests);
+        Assert.Equal("Disallow: /*/feed/$", rows[site.Url("/blog/feed/comments/feed/")].RobotsMatchedRule);
+        Assert.DoesNotContain("/blog/feed/comments/feed/", site.Requests);
         Assert.True(rows[site.Url("/orphan")].PotentialOrphan);
         Assert.DoesNotContain(rows.Keys, url => url.Contains("example.invalid"));
-        Assert.Equal(8, rows.Count);
+        Assert.Equal(9, rows.Count);
 
         var session = await SessionLoader.LoadAsync(path, Token);
         Assert.Equal("Completed", session.Metadata["Status"]);
         Assert.Equal(site.Root.AbsoluteUri, session.Metadata["StartUrl"]);
-        Assert.Equal(8, session.Pages.Count);
+        Assert.Equal(9, session.Pages.Count);
         Assert.Equal(2, session.Pages.Single(p => p.Url == site.Url("/b")).DuplicateTitleCount);
         Assert.Contains(site.Url("/a"), session.InternalGraph[site.Url("/")]);
     }
@@ -117,8 +120,8 @@ public class CrawlerServiceTests
         Assert.All(stopped.Pages, page => Assert.DoesNotContain(new Uri(page.Url).PathAndQuery, resumedRequests));
         var done = await SessionLoader.LoadAsync(path, Token);
         Assert.Equal("Completed", done.Metadata["Status"]);
-        Assert.Equal(8, done.Pages.Count);
-        Assert.Equal(8, rows.Count);
+        Assert.Equal(9, done.Pages.Count);
+        Assert.Equal(9, rows.Count);
     }
 
     [Fact]

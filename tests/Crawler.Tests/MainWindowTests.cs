@@ -6,6 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using ALLANIX.SEO.Crawler.Models;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(ALLANIX.SEO.Crawler.Tests.MainWindowTests))]
@@ -143,6 +144,18 @@ public class MainWindowTests
         var database = window.FindControl<TextBlock>("ProjectDatabaseText")!;
         Pump(() => !string.IsNullOrEmpty(database.Text));
         return window;
+    }
+
+    /// <summary>Copies a page's row of a session file under a URL that differs only by case.</summary>
+    internal static void StoreCaseTwin(string session, string url, string twin)
+    {
+        using var connection = new SqliteConnection($"Data Source={session};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "CREATE TEMP TABLE Twin AS SELECT * FROM Pages WHERE Url = $url; UPDATE Twin SET Url = $twin; INSERT INTO Pages SELECT * FROM Twin;";
+        command.Parameters.AddWithValue("$url", url);
+        command.Parameters.AddWithValue("$twin", twin);
+        command.ExecuteNonQuery();
     }
 
     internal static void NextSecond() => Thread.Sleep(1000 - DateTime.Now.Millisecond);

@@ -94,12 +94,16 @@ public sealed class WindowCrawlTests : IDisposable
         Crawl(first, site);
         var session = first.FindControl<TextBlock>("DatabaseText")!.Text!;
         first.Close();
+        // A session from elsewhere may hold two pages whose URLs differ only by case.
+        StoreCaseTwin(session, site.Url("/a"), site.Url("/A"));
         var window = Open();
         PickedFiles.Answer(window, session);
         Click(window.FindControl<Button>("OpenSessionButton")!);
-        Until(window, () => Status(window).Text!.StartsWith("Session ouverte · 3 URL(s) · état Completed"));
+        Until(window, () => Status(window).Text!.StartsWith("Session ouverte · 4 URL(s) · état Completed"));
         Assert.Contains(Rows(Grid(window)), r => r.Url == site.Url("/b") && r.StatusCode == 404);
         Assert.Equal(session, window.FindControl<TextBlock>("DatabaseText")!.Text);
+        Click(Named(window, "Export graphe"));
+        Until(window, () => Status(window).Text!.StartsWith("Maillage exporté : "));
         window.Close();
     }
 

@@ -71,6 +71,14 @@ public class WindowGoogleTests : IAsyncDisposable
         var window = Open();
         await ConnectAsync(window);
         Assert.True(File.Exists(GoogleOAuthService.ClientSecretsPath));
+        // A start URL on www picks the bare domain's property, not the account's first one.
+        using (new StandIn("google_api.py", "GOOGLE_API_BASE_URL", ["--site", "sc-domain:example.fr", "--other-site", "https://www.autre-site.fr/"]))
+        {
+            Get<TextBox>(window, "StartUrlBox").Text = "https://www.example.fr/";
+            Click(Get<Button>(window, "LoadGscSitesButton"));
+            AwaitStatus(Get<TextBlock>(window, "GscStatusText"), "2 propriété(s) détectée(s)");
+            Assert.Equal("sc-domain:example.fr", Get<TextBox>(window, "GscPropertyBox").Text);
+        }
         Click(Get<Button>(window, "DisconnectGoogleButton"));
         Pump(() => Text(window, "GoogleConnectionStatusText") == "Client OAuth présent · connexion Google requise.");
         Assert.False(GoogleOAuthService.HasLocalToken);

@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using ALLANIX.SEO.Crawler.Models;
 using ALLANIX.SEO.Crawler.Services;
+using Microsoft.Data.Sqlite;
 using Xunit;
 using static ALLANIX.SEO.Crawler.Tests.MainWindowTests;
 
@@ -160,7 +161,13 @@ public class WindowOperationsTests
     {
         using var site = Site();
         var window = Open();
+        var database = window.FindControl<TextBlock>("DatabaseText")!;
+        // Sessions from elsewhere may hold two pages whose URLs differ only by case: here both the
+        // previous crawl's and the latest.
         Crawl(window, site);
+        StoreCaseTwin(database.Text!, site.Url("/a"), site.Url("/A"));
+        Crawl(window, site);
+        StoreCaseTwin(database.Text!, site.Url("/a"), site.Url("/A"));
         var tab = Tab(window, "OperationsCenterTab");
         Click(In(tab, "Actualiser"));
         var actions = window.FindControl<DataGrid>("OperationsActionsGrid")!;
@@ -179,8 +186,17 @@ public class WindowOperationsTests
         Pump(() => summary.Text!.StartsWith("Réparation terminée"));
         Click(In(tab, "Réparer la base de session"));
         var session = window.FindControl<TextBlock>("DatabaseText")!.Text!;
-        Pump(() => Directory.GetFiles(Path.GetDirectoryName(session)!, Path.GetFileName(session) + ".bak-*").Length == 1);
+        Pump(() => Directory.GetFiles(Path.GetDirectoryName(session)!, Path.GetFileName(session) + ".bak-*").Count(f => !f.EndsWith("-wal")) == 1);
         Pump(() => summary.Text!.StartsWith("Réparation terminée") && summary.Text.Contains(session));
+
+        // A damaged session makes the refresh report its failure; the session is then put back.
+        SqliteConnection.ClearAllPools();
+        var intact = File.ReadAllBytes(session);
+        File.WriteAllText(session, "session endommagée");
+        Click(In(tab, "Actualiser"));
+        var status = window.FindControl<TextBlock>("OperationsStatusText")!;
+        Pump(() => status.Text!.StartsWith("Actualisation impossible : "));
+        File.WriteAllBytes(session, intact);
         window.Close();
     }
 
