@@ -265,7 +265,7 @@ public partial class MainWindow
             ? "Aucun projet"
             : $"{_activeProject.Name} · {_activeProject.Scheme}://{_activeProject.Domain}";
 
-        SeoHealthText.Text = current is null ? "—" : $"{current!.SeoHealthScore:0}/100";
+        SeoHealthText.Text = current is null ? "—" : $"{current.SeoHealthScore:0}/100";
         ProjectUrlsText.Text = (current?.UrlsCrawled ?? 0).ToString("N0");
         ProjectIndexableText.Text = (current?.Indexable ?? 0).ToString("N0");
         ProjectCriticalText.Text = current is null

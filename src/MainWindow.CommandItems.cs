@@ -16,8 +16,6 @@ using AngleSharp.Dom;
 using ALLANIX.SEO.Crawler.Models;
 using ALLANIX.SEO.Crawler.Services;
 
-#pragma warning disable CS0414
-
 namespace ALLANIX.SEO.Crawler;
 
 public partial class MainWindow : Window
@@ -25,9 +23,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// The URL set CollectUrls and AddUrl add to.
     /// </summary>
-    private struct bd
+    private struct UrlCollector
     {
-        public HashSet<string> urls;
+        public HashSet<string> Urls;
     }
 
     private void AddCommandItem(string priority, string category, string title, string impact, int count)
@@ -49,23 +47,22 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Adds the Url of every result in _results that matches predicate. bd is taken by ref so the
-    /// Add calls reach the caller's own collector even when bd is a struct. Results with a null,
-    /// empty or whitespace Url are skipped.
+    /// Adds the Url of every result in _results that matches predicate to the collector's set.
+    /// Results with a null, empty or whitespace Url are skipped.
     /// </summary>
-    private void CollectUrls(Func<CrawlResult, bool> predicate, ref bd collector)
+    private void CollectUrls(Func<CrawlResult, bool> predicate, ref UrlCollector collector)
     {
         foreach (CrawlResult r in _results.Where(predicate))
         {
             if (!string.IsNullOrWhiteSpace(r.Url))
-                collector.urls.Add(r.Url);
+                collector.Urls.Add(r.Url);
         }
     }
 
-    private void AddUrl(string url, ref bd collector)
+    private void AddUrl(string url, ref UrlCollector collector)
     {
         // Blank or whitespace addresses are dropped silently.
         if (!string.IsNullOrWhiteSpace(url))
-            collector.urls.Add(url);
+            collector.Urls.Add(url);
     }
 }

@@ -296,10 +296,9 @@ public partial class MainWindow : Window
     {
         if (page.HasSearchConsoleData)
         {
-            var position = page.GscPosition;
             // Positions 4 to 20 are near the top results and can be improved with the least
             // effort.
-            if (position is >= 4 and <= 20) return true;
+            if (page.GscPosition is >= 4 and <= 20) return true;
         }
         // The `> 0` guard stops a zero threshold from selecting pages that have no impressions at
         // all.

@@ -200,20 +200,19 @@ public partial class MainWindow : Window
                 // parse. The highest-volume keywords are checked first.
                 int maxSerp = int.TryParse(KeywordLiveSerpMaxBox.Text, out var m) ? Math.Clamp(m, 1, 30) : 10;
                 var candidates = metrics.OrderByDescending(x => x.SearchVolume).Take(maxSerp).ToList();
-                var serp = new NativeSerpService();
                 // The SERP service is disposed asynchronously, even when a lookup throws, because
                 // the await using scope encloses the whole loop.
-                await using (serp)
+                await using (var serp = new NativeSerpService())
                 {
                     for (int i = 0; i < candidates.Count; i++)
                     {
                         KeywordStatusText.Text = $"SERP native {i + 1}/{candidates.Count} · {candidates[i].Keyword}";
-                        var domain = await serp.FindDomainAsync(candidates[i].Keyword, _activeProject.Domain, language, location, extractCount: 50);
+                        var serpMatch = await serp.FindDomainAsync(candidates[i].Keyword, _activeProject.Domain, language, location, extractCount: 50);
                         // A live SERP result overwrites the GSC-derived position and URL for that
                         // keyword. Keywords outside the candidate list keep their GSC values and
                         // are not marked SerpChecked.
-                        candidates[i].DomainOrganicPosition = domain.Position;
-                        candidates[i].DomainRankingUrl = domain.Url;
+                        candidates[i].DomainOrganicPosition = serpMatch.Position;
+                        candidates[i].DomainRankingUrl = serpMatch.Url;
                         candidates[i].SerpChecked = true;
                         // Lookups are spaced 1.2 s apart, with no wait after the last one. For
                         // example, 10 keywords add 9 × 1.2 = 10.8 s of waiting.
@@ -224,11 +223,9 @@ public partial class MainWindow : Window
 
             var analyzed = KeywordIntelligenceAnalyzer.Analyze(_activeProject.Id, metrics, _gscOpportunities,
                 "ALLANIX Free / GSC + Native SERP", location, language);
-            var summary = analyzed.Summary;
             // The import id exists only once the store has saved the run. It is written onto the
             // summary before the items copy it, so every item carries the saved id.
-            long importId = await _projectStore.SaveKeywordIntelligenceAsync(analyzed.Summary, analyzed.Opportunities);
-            summary.ImportId = importId;
+            analyzed.Summary.ImportId = await _projectStore.SaveKeywordIntelligenceAsync(analyzed.Summary, analyzed.Opportunities);
             _keywordIntelligenceSummary = analyzed.Summary;
             _keywordOpportunities.Clear();
             foreach (var item in analyzed.Opportunities) { item.ImportId = analyzed.Summary.ImportId; _keywordOpportunities.Add(item); }
@@ -285,15 +282,14 @@ public partial class MainWindow : Window
             // ignored. The catch below then reports that as a rank tracking failure.
             var prev = previousItems.ToDictionary(x => x.Keyword, StringComparer.OrdinalIgnoreCase);
             var items = new List<RankTrackingItem>();
-            var serp = new NativeSerpService();
-            await using (serp)
+            await using (var serp = new NativeSerpService())
             {
                 for (int i = 0; i < keywords.Length; i++)
                 {
                     RankStatusText.Text = $"SERP native {i + 1}/{keywords.Length} · {keywords[i]}";
-                    var domain = await serp.FindDomainAsync(keywords[i], _activeProject.Domain, language, location, extractCount: 50);
+                    var serpMatch = await serp.FindDomainAsync(keywords[i], _activeProject.Domain, language, location, extractCount: 50);
                     prev.TryGetValue(keywords[i], out var old);
-                    items.Add(new RankTrackingItem { Keyword = keywords[i], Position = domain.Position, Url = domain.Url, PreviousPosition = old?.Position, PreviousUrl = old?.Url ?? string.Empty });
+                    items.Add(new RankTrackingItem { Keyword = keywords[i], Position = serpMatch.Position, Url = serpMatch.Url, PreviousPosition = old?.Position, PreviousUrl = old?.Url ?? string.Empty });
                     if (i + 1 < keywords.Length) await Task.Delay(1200);
                 }
                 var summary = RankTrackingAnalyzer.Summarize(_activeProject.Id, location, language, items);

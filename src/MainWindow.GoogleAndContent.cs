@@ -131,9 +131,9 @@ public partial class MainWindow : Window
 
             // Resolved is set after the engine runs and replaces whatever it computed. It is taken
             // from the latest crawl schedule run, or 0 if none exists.
-            var schedules = await _projectStore.GetCrawlScheduleRunsAsync(_activeProject.Id, 1);
-            var lastSchedule = schedules.FirstOrDefault();
-            built.Summary.Resolved = lastSchedule?.ResolvedCount ?? 0;
+            var recentRuns = await _projectStore.GetCrawlScheduleRunsAsync(_activeProject.Id, 1);
+            var lastRun = recentRuns.FirstOrDefault();
+            built.Summary.Resolved = lastRun?.ResolvedCount ?? 0;
 
             // Saving happens before the UI collections change. If the save throws, the grid keeps
             // the previous run and only the status text shows the error.

@@ -173,8 +173,8 @@ public partial class MainWindow
             {
                 // Each period builds its own service instance, because the three queries run at
                 // the same time through Task.WhenAll.
-                var serviceRuntime = CreateConfiguredWebmastersService(_googleCredential);
-                var rows = await SearchConsoleApiClient.QueryAsync(serviceRuntime,property,end.AddDays(-(days-1)),end,["date"],10000);
+                var credential = RequireGoogleCredential(_googleCredential);
+                var rows = await SearchConsoleApiClient.QueryAsync(credential,property,end.AddDays(-(days-1)),end,["date"],10000);
                 double clicks=rows.Sum(r=>r.Clicks),imp=rows.Sum(r=>r.Impressions);
                 // Position is averaged weighted by impressions, with each row counting at least
                 // once on both sides so zero-impression rows still add weight. Example: rows at
@@ -197,7 +197,7 @@ public partial class MainWindow
     /// The Search Console client needs only the signed-in credential; a missing one fails the
     /// comparison with its message.
     /// </summary>
-    private static UserCredential CreateConfiguredWebmastersService(UserCredential? credential)
+    private static UserCredential RequireGoogleCredential(UserCredential? credential)
         => credential ?? throw new InvalidOperationException("Google n'est pas connecté.");
 
     private async void RunAllanixDiagnosticButton_OnClick(object? sender, RoutedEventArgs e)

@@ -30,9 +30,8 @@ public partial class MainWindow : Window
         var t = action.Title.ToLowerInvariant();
         void AddMatching(Func<CrawlResult,bool> predicate)
         {
-            // Crawl rows with a blank Url are skipped, which is why the null-forgiving operator
-            // after x.Url is sound here.
-            foreach (CrawlResult x in _results.Where(x=>!string.IsNullOrWhiteSpace(x.Url)).Where(predicate)) urls.Add(x.Url!);
+            // Crawl rows with a blank Url are skipped.
+            foreach (CrawlResult x in _results.Where(x=>!string.IsNullOrWhiteSpace(x.Url)).Where(predicate)) urls.Add(x.Url);
         }
         if (t.Contains("5xx")) AddMatching(r=>r.StatusCode >= 500 && r.StatusCode < 600);
         else if (t.Contains("4xx")) AddMatching(r=>r.StatusCode >= 400 && r.StatusCode < 500);

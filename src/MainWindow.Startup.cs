@@ -432,7 +432,7 @@ public partial class MainWindow : Window
     /// </summary>
     private CrawlProfileDefinition CaptureCurrentCrawlProfile(string name, bool isBuiltIn = false)
     {
-        var profile = new CrawlProfileDefinition
+        return new CrawlProfileDefinition
         {
             Name = name.Trim(),
             Description = $"Profil personnalisé · HTTP ×{ParseInt(ConcurrencyBox.Text, 4, 1, 16)} · JS {SelectedJavaScriptMode.ToUpperInvariant()} · images {(PersistImagesCheckBox.IsChecked == true ? "oui" : "non")} · ressources {(PersistResourcesCheckBox.IsChecked == true ? "oui" : "non")}",
@@ -447,7 +447,6 @@ public partial class MainWindow : Window
             UseCustomExtraction = UseCustomExtractionCheckBox.IsChecked != false,
             RunPageSpeedAfterCrawl = AutoPageSpeedCheckBox.IsChecked == true
         };
-        return profile;
     }
 
     private void SaveCrawlProfileButton_OnClick(object? sender, RoutedEventArgs e)

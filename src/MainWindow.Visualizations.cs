@@ -14,48 +14,48 @@ public partial class MainWindow
 {
     private static string BuildGoogleDetail(CrawlResult r)
     {
-        var sb = new System.Collections.Generic.List<string>();
+        var lines = new List<string>();
 
         // A positive score shows the score line plus the reason; with no score, a reason alone is
         // still shown on its own line.
         if (r.SeoOpportunityScore > 0)
         {
-            sb.Add($"Opportunité SEO · {r.SeoOpportunityScore:0}/100 · {r.SeoOpportunityLevel}");
-            sb.Add(r.SeoOpportunityReason);
+            lines.Add($"Opportunité SEO · {r.SeoOpportunityScore:0}/100 · {r.SeoOpportunityLevel}");
+            lines.Add(r.SeoOpportunityReason);
         }
         else if (!string.IsNullOrWhiteSpace(r.SeoOpportunityReason))
         {
-            sb.Add("Opportunité SEO · " + r.SeoOpportunityReason);
+            lines.Add("Opportunité SEO · " + r.SeoOpportunityReason);
         }
 
         if (r.HasSearchConsoleData)
-            sb.Add($"GSC · clics {r.GscClicks:N0} · impressions {r.GscImpressions:N0} · CTR {r.GscCtr * 100:0.0}% · position {r.GscPosition:0.0}");
+            lines.Add($"GSC · clics {r.GscClicks:N0} · impressions {r.GscImpressions:N0} · CTR {r.GscCtr * 100:0.0}% · position {r.GscPosition:0.0}");
 
         if (r.HasGa4Data)
-            sb.Add($"GA4 · sessions {r.Ga4Sessions:N0} · utilisateurs actifs {r.Ga4ActiveUsers:N0} · vues {r.Ga4Views:N0} · engagement {r.Ga4EngagementRate * 100:0.0}%");
+            lines.Add($"GA4 · sessions {r.Ga4Sessions:N0} · utilisateurs actifs {r.Ga4ActiveUsers:N0} · vues {r.Ga4Views:N0} · engagement {r.Ga4EngagementRate * 100:0.0}%");
 
         if (r.PageSpeedAnalyzed)
         {
             // The three PageSpeed lines are only added when an analysis ran; missing individual
             // metrics print as dashes instead.
-            sb.Add(
+            lines.Add(
                 $"PageSpeed {ValueOrDash(r.PageSpeedStrategy)} · performance {ScoreOrDash(r.PageSpeedPerformanceScore)} · accessibilité {ScoreOrDash(r.PageSpeedAccessibilityScore)} · bonnes pratiques {ScoreOrDash(r.PageSpeedBestPracticesScore)} · SEO {ScoreOrDash(r.PageSpeedSeoScore)}");
 
-            sb.Add(
+            lines.Add(
                 $"Terrain CrUX · LCP {MetricMs(r.PageSpeedFieldLcpMs)} · INP {MetricMs(r.PageSpeedFieldInpMs)} · CLS {MetricCls(r.PageSpeedFieldCls)}{(r.PageSpeedFieldOriginFallback ? " · données origine" : string.Empty)}");
 
-            sb.Add(
+            lines.Add(
                 $"Lighthouse · LCP {MetricMs(r.PageSpeedLabLcpMs)} · CLS {MetricCls(r.PageSpeedLabCls)} · TBT {MetricMs(r.PageSpeedLabTbtMs)} · Speed Index {MetricMs(r.PageSpeedLabSpeedIndexMs)}");
 
             if (!string.IsNullOrWhiteSpace(r.PageSpeedError))
-                sb.Add("Erreur PSI : " + r.PageSpeedError);
+                lines.Add("Erreur PSI : " + r.PageSpeedError);
         }
 
         // Lines are joined with newlines; an empty list yields the fixed "no data" message instead
         // of an empty string.
-        return sb.Count == 0
+        return lines.Count == 0
             ? "Aucune donnée Google / PageSpeed pour cette URL."
-            : string.Join("\n", sb);
+            : string.Join("\n", lines);
     }
 
     /// <summary>
