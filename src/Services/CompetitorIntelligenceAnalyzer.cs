@@ -13,13 +13,13 @@ public static class CompetitorIntelligenceAnalyzer
         double targetEtv)
     {
         // Negative traffic values count as zero in the total, so shares stay comparable.
-        var competitorTotal = Math.Max(0, targetEtv) + competitors.Sum(x => Math.Max(0, x.EstimatedTraffic));
+        var totalTraffic = Math.Max(0, targetEtv) + competitors.Sum(x => Math.Max(0, x.EstimatedTraffic));
         // Example: target 200, competitors 300 and 500 give a total of 1000, so our share is 20%
         // and theirs are 30% and 50%. A zero total gives 0 instead of dividing by zero.
-        var ourShareOfVoice = competitorTotal <= 0 ? 0 : targetEtv / competitorTotal * 100;
+        var ourShareOfVoice = totalTraffic <= 0 ? 0 : targetEtv / totalTraffic * 100;
 
         foreach (var competitor in competitors)
-            competitor.ShareOfVoice = competitorTotal <= 0 ? 0 : competitor.EstimatedTraffic / competitorTotal * 100;
+            competitor.ShareOfVoice = totalTraffic <= 0 ? 0 : competitor.EstimatedTraffic / totalTraffic * 100;
 
         return new CompetitorIntelligenceSummary
         {

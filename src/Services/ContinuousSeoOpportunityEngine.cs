@@ -187,10 +187,10 @@ public static class ContinuousSeoOpportunityEngine
         if (rank is null || rank.KeywordCount <= 0) return 0;
         // The counts are cumulative, so subtracting gives disjoint bands: top 3, ranks 4–10, ranks
         // 11–20. Example: 10 keywords with 2/5/7 in top 3/10/20 score (200 + 195 + 70)/10 = 46.5.
-        var top1 = rank.Top3Count;
-        var top10 = rank.Top10Count - rank.Top3Count;
-        var top20 = rank.Top20Count - rank.Top10Count;
-        return Math.Round(Math.Clamp((top1 * 100d + top10 * 65d + top20 * 35d) / rank.KeywordCount, 0, 100), 1);
+        var top3 = rank.Top3Count;
+        var ranks4To10 = rank.Top10Count - rank.Top3Count;
+        var ranks11To20 = rank.Top20Count - rank.Top10Count;
+        return Math.Round(Math.Clamp((top3 * 100d + ranks4To10 * 65d + ranks11To20 * 35d) / rank.KeywordCount, 0, 100), 1);
     }
 
     private static string Key(ContinuousSeoOpportunityItem x)

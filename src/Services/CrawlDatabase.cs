@@ -434,13 +434,13 @@ VALUES
                 BindPage(pageCmd, page);
                 await pageCmd.ExecuteNonQueryAsync(cancellationToken);
 
-                await using (var clearCmd = _connection.CreateCommand())
+                await using (var renderingCmd = _connection.CreateCommand())
                 {
-                    clearCmd.Transaction = tx;
+                    renderingCmd.Transaction = tx;
                     // RenderingDetails is keyed by Url, so a resave replaces the row. That row is
                     // written on every save, even when rendering was not requested, and then holds
                     // the flags as 0.
-                    clearCmd.CommandText = """
+                    renderingCmd.CommandText = """
 INSERT OR REPLACE INTO RenderingDetails
 (Url, JavaScriptRequested, JavaScriptRendered, RenderTimeMs, JavaScriptError, RenderedFinalUrl, RenderedHtmlChars,
  SourceTitle, SourceMetaDescription, SourceH1, SourceH1Count, SourceWordCount, SourceInternalOutlinks, SourceExternalOutlinks,
@@ -450,29 +450,27 @@ VALUES
  $sourceTitle, $sourceMeta, $sourceH1, $sourceH1Count, $sourceWords, $sourceInternal, $sourceExternal,
  $titleChanged, $metaChanged, $h1Changed, $linksAdded, $wordsAdded, $delta);
 """;
-                    // Despite its name, this command inserts the rendering row and does not clear
-                    // anything.
-                    Add(clearCmd, "$url", page.Url);
-                    Add(clearCmd, "$requested", page.JavaScriptRequested ? 1 : 0);
-                    Add(clearCmd, "$rendered", page.JavaScriptRendered ? 1 : 0);
-                    Add(clearCmd, "$renderTime", page.RenderTimeMs);
-                    Add(clearCmd, "$jsError", page.JavaScriptError);
-                    Add(clearCmd, "$finalUrl", page.RenderedFinalUrl);
-                    Add(clearCmd, "$htmlChars", page.RenderedHtmlChars);
-                    Add(clearCmd, "$sourceTitle", page.SourceTitle);
-                    Add(clearCmd, "$sourceMeta", page.SourceMetaDescription);
-                    Add(clearCmd, "$sourceH1", page.SourceH1);
-                    Add(clearCmd, "$sourceH1Count", page.SourceH1Count);
-                    Add(clearCmd, "$sourceWords", page.SourceWordCount);
-                    Add(clearCmd, "$sourceInternal", page.SourceInternalOutlinks);
-                    Add(clearCmd, "$sourceExternal", page.SourceExternalOutlinks);
-                    Add(clearCmd, "$titleChanged", page.TitleChangedByJavaScript ? 1 : 0);
-                    Add(clearCmd, "$metaChanged", page.MetaChangedByJavaScript ? 1 : 0);
-                    Add(clearCmd, "$h1Changed", page.H1ChangedByJavaScript ? 1 : 0);
-                    Add(clearCmd, "$linksAdded", page.LinksAddedByJavaScript);
-                    Add(clearCmd, "$wordsAdded", page.WordsAddedByJavaScript);
-                    Add(clearCmd, "$delta", page.JavaScriptDeltaSummary);
-                    await clearCmd.ExecuteNonQueryAsync(cancellationToken);
+                    Add(renderingCmd, "$url", page.Url);
+                    Add(renderingCmd, "$requested", page.JavaScriptRequested ? 1 : 0);
+                    Add(renderingCmd, "$rendered", page.JavaScriptRendered ? 1 : 0);
+                    Add(renderingCmd, "$renderTime", page.RenderTimeMs);
+                    Add(renderingCmd, "$jsError", page.JavaScriptError);
+                    Add(renderingCmd, "$finalUrl", page.RenderedFinalUrl);
+                    Add(renderingCmd, "$htmlChars", page.RenderedHtmlChars);
+                    Add(renderingCmd, "$sourceTitle", page.SourceTitle);
+                    Add(renderingCmd, "$sourceMeta", page.SourceMetaDescription);
+                    Add(renderingCmd, "$sourceH1", page.SourceH1);
+                    Add(renderingCmd, "$sourceH1Count", page.SourceH1Count);
+                    Add(renderingCmd, "$sourceWords", page.SourceWordCount);
+                    Add(renderingCmd, "$sourceInternal", page.SourceInternalOutlinks);
+                    Add(renderingCmd, "$sourceExternal", page.SourceExternalOutlinks);
+                    Add(renderingCmd, "$titleChanged", page.TitleChangedByJavaScript ? 1 : 0);
+                    Add(renderingCmd, "$metaChanged", page.MetaChangedByJavaScript ? 1 : 0);
+                    Add(renderingCmd, "$h1Changed", page.H1ChangedByJavaScript ? 1 : 0);
+                    Add(renderingCmd, "$linksAdded", page.LinksAddedByJavaScript);
+                    Add(renderingCmd, "$wordsAdded", page.WordsAddedByJavaScript);
+                    Add(renderingCmd, "$delta", page.JavaScriptDeltaSummary);
+                    await renderingCmd.ExecuteNonQueryAsync(cancellationToken);
                 }
 
                 // Links are stored with each record's own SourceUrl, yet the clear above used

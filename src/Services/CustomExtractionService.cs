@@ -82,7 +82,7 @@ public static class CustomExtractionService
             .ToList();
         // The reported match count is all selected nodes, not only the kept ones, and blank values
         // are dropped from the output.
-        return Build(url, rule, nodes.Length, values!);
+        return Build(url, rule, nodes.Length, values);
     }
 
     private static string? ExtractAngleSharpValue(IElement node, CustomExtractionRule rule) => rule.Extraction.ToUpperInvariant() switch

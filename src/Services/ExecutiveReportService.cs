@@ -59,8 +59,8 @@ public static class ExecutiveReportService
     {
         var cur = c.CurrentSnapshot;
         var prev = c.PreviousSnapshot;
-        // The delta is 0 when either snapshot is missing. Card 60 then shows "Premier snapshot"
-        // when there is no previous snapshot rather than printing a zero change.
+        // The delta is 0 when either snapshot is missing. The SEO Health card then shows "Premier
+        // snapshot" when there is no previous snapshot rather than printing a zero change.
         var delta = cur != null && prev != null ? cur.SeoHealthScore - prev.SeoHealthScore : 0;
         var sb = new StringBuilder();
         sb.Append("<!doctype html><html lang='fr'><head><meta charset='utf-8'><title>ALLANIX SEO Executive Report</title>");
@@ -131,8 +131,8 @@ public static class ExecutiveReportService
         }
 
         sb.Append("<div class='section'><h2>Plan éditorial</h2><table><thead><tr><th>Priorité</th><th>Action</th><th>Sujet</th><th>Cible</th><th>Score</th><th>Statut</th></tr></thead><tbody>");
-        foreach (var i in c.ContentPlan.OrderByDescending(x => x.Score).Take(20))
-            sb.Append($"<tr><td>{H(i.Priority)}</td><td>{H(i.ActionType)}</td><td>{H(i.Topic)}</td><td>{H(i.TargetUrl)}</td><td>{i.Score:0}/100</td><td>{H(i.Status)}</td></tr>");
+        foreach (var item in c.ContentPlan.OrderByDescending(x => x.Score).Take(20))
+            sb.Append($"<tr><td>{H(item.Priority)}</td><td>{H(item.ActionType)}</td><td>{H(item.Topic)}</td><td>{H(item.TargetUrl)}</td><td>{item.Score:0}/100</td><td>{H(item.Status)}</td></tr>");
         sb.Append("</tbody></table></div>");
         sb.Append("<div class='footer'>Les scores ALLANIX sont des indicateurs internes de priorisation. Les métriques Google proviennent des imports disponibles. ALLANIX n’invente pas de volume, trafic ou visibilité IA lorsqu’ils ne sont pas observables.</div></div></body></html>");
         return sb.ToString();
@@ -146,18 +146,18 @@ public static class ExecutiveReportService
         overview.Cell("A1").Style.Font.Bold = true; overview.Cell("A1").Style.Font.FontSize = 18;
         overview.Cell("A2").Value = c.Project.Name; overview.Cell("B2").Value = c.Project.Domain;
         overview.Cell("A4").Value = "Indicateur"; overview.Cell("B4").Value = "Valeur"; overview.Cell("C4").Value = "Évolution / détail";
-        // M writes one indicator per row starting at row 5 and advances row. After the calls
-        // below, row is one past the last written line.
-        var row = 5; void M(string name, object? value, string detail = "") { overview.Cell(row, 1).Value = name; SetCell(overview.Cell(row, 2), value); overview.Cell(row, 3).Value = detail; row++; }
+        // AddMetric writes one indicator per row starting at row 5 and advances row. After the
+        // calls below, row is one past the last written line.
+        var row = 5; void AddMetric(string name, object? value, string detail = "") { overview.Cell(row, 1).Value = name; SetCell(overview.Cell(row, 2), value); overview.Cell(row, 3).Value = detail; row++; }
         var cur = c.CurrentSnapshot; var prev = c.PreviousSnapshot;
-        M("SEO Health", cur?.SeoHealthScore, prev == null || cur == null ? "—" : $"{cur.SeoHealthScore - prev.SeoHealthScore:+0.0;-0.0;0.0}");
-        M("URLs", cur?.UrlsCrawled, Delta(cur?.UrlsCrawled, prev?.UrlsCrawled));
-        M("4xx", cur?.Errors4xx, Delta(cur?.Errors4xx, prev?.Errors4xx));
-        M("5xx", cur?.Errors5xx, Delta(cur?.Errors5xx, prev?.Errors5xx));
-        M("Non indexables", cur?.NonIndexable, Delta(cur?.NonIndexable, prev?.NonIndexable));
-        M("GSC clics", c.GscSummary?.Clicks, c.GscSummary?.PeriodLabel ?? "—");
-        M("GSC impressions", c.GscSummary?.Impressions, c.GscSummary == null ? "—" : $"Position {c.GscSummary.Position:0.0}");
-        M("Top 10 keywords", c.RankSummary?.Top10Count, c.RankSummary == null ? "—" : $"↑ {c.RankSummary.ImprovedCount} · ↓ {c.RankSummary.DeclinedCount}");
+        AddMetric("SEO Health", cur?.SeoHealthScore, prev == null || cur == null ? "—" : $"{cur.SeoHealthScore - prev.SeoHealthScore:+0.0;-0.0;0.0}");
+        AddMetric("URLs", cur?.UrlsCrawled, Delta(cur?.UrlsCrawled, prev?.UrlsCrawled));
+        AddMetric("4xx", cur?.Errors4xx, Delta(cur?.Errors4xx, prev?.Errors4xx));
+        AddMetric("5xx", cur?.Errors5xx, Delta(cur?.Errors5xx, prev?.Errors5xx));
+        AddMetric("Non indexables", cur?.NonIndexable, Delta(cur?.NonIndexable, prev?.NonIndexable));
+        AddMetric("GSC clics", c.GscSummary?.Clicks, c.GscSummary?.PeriodLabel ?? "—");
+        AddMetric("GSC impressions", c.GscSummary?.Impressions, c.GscSummary == null ? "—" : $"Position {c.GscSummary.Position:0.0}");
+        AddMetric("Top 10 keywords", c.RankSummary?.Top10Count, c.RankSummary == null ? "—" : $"↑ {c.RankSummary.ImprovedCount} · ↓ {c.RankSummary.DeclinedCount}");
         // The table spans the header at row 4 through row - 1, which is the last indicator written
         // by M.
         overview.Range(4, 1, row - 1, 3).CreateTable(); overview.Columns().AdjustToContents();

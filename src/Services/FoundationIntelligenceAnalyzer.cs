@@ -81,11 +81,11 @@ public static partial class FoundationIntelligenceAnalyzer
         // Tokens held by more than 200 pages are skipped as too common to separate pages, and
         // candidates need at least two shared tokens. Only j>i is counted, so each pair is
         // reported once, under the lower index.
-        for(int i=0;i<p.Count&&issues.Count<500;i++){var a=tok[i];if(a.Count<3)continue;var candidats=new Dictionary<int,int>();foreach(var t in a)if(index.TryGetValue(t,out var arr)&&arr.Count<=200)foreach(var j in arr)if(j>i)candidats[j]=candidats.TryGetValue(j,out var c)?c+1:1;
+        for(int i=0;i<p.Count&&issues.Count<500;i++){var tokens=tok[i];if(tokens.Count<3)continue;var candidats=new Dictionary<int,int>();foreach(var t in tokens)if(index.TryGetValue(t,out var arr)&&arr.Count<=200)foreach(var j in arr)if(j>i)candidats[j]=candidats.TryGetValue(j,out var c)?c+1:1;
         // The shared count from the index equals the set intersection, so this is Jaccard
         // similarity; for example 6 shared of 8 and 7 tokens gives 6/9 ≈ 0.67, above the 0.55
         // threshold. Only the 80 strongest candidates per page are checked.
-        foreach(var c in candidats.Where(x=>x.Value>=2).OrderByDescending(x=>x.Value).Take(80)){var b=c.Key;long pair=((long)i<<32)|(uint)b;if(!seen.Add(pair))continue;var B=tok[b];if(B.Count<3)continue;var inter=c.Value;int uni=a.Count+B.Count-inter;double sim=uni==0?0:(double)inter/uni;if(sim<.55)continue;issues.Add(new(p[i].Url,"Pages proches",Math.Round(sim*100,1),$"Similarité lexicale {sim*100:0}% avec {p[b].Url}","Vérifier cannibalisation, intention distincte, consolidation ou différenciation du contenu."));if(issues.Count>=500)break;}}
+        foreach(var c in candidats.Where(x=>x.Value>=2).OrderByDescending(x=>x.Value).Take(80)){var b=c.Key;long pair=((long)i<<32)|(uint)b;if(!seen.Add(pair))continue;var otherTokens=tok[b];if(otherTokens.Count<3)continue;var shared=c.Value;int union=tokens.Count+otherTokens.Count-shared;double similarity=union==0?0:(double)shared/union;if(similarity<.55)continue;issues.Add(new(p[i].Url,"Pages proches",Math.Round(similarity*100,1),$"Similarité lexicale {similarity*100:0}% avec {p[b].Url}","Vérifier cannibalisation, intention distincte, consolidation ou différenciation du contenu."));if(issues.Count>=500)break;}}
         // The loops stop near 500, but the final sort keeps the 500 highest scores across all
         // issue types.
         return issues.OrderByDescending(x=>x.Score).Take(500).ToList();
@@ -105,7 +105,7 @@ public static partial class FoundationIntelligenceAnalyzer
         // Without a previous crawl every page would look new, so no changes are reported.
         var list=new List<SeoChangeItem>();if(prev.Count==0)return list;
         // Ordinal comparison, so a change in letter case alone counts as a change.
-        void Add(string url,string f,string a,string b,string s){if(!string.Equals(a,b,StringComparison.Ordinal))list.Add(new(url,f,a,b,s));}
+        void Add(string url,string field,string before,string after,string severity){if(!string.Equals(before,after,StringComparison.Ordinal))list.Add(new(url,field,before,after,severity));}
         foreach(var kv in cur){var url=kv.Key;var p=kv.Value;if(!prev.TryGetValue(url,out var old)){list.Add(new(url,"URL","absente","nouvelle","Info"));continue;}
             // Severity depends on direction: losing indexability is Critical, gaining it High; a
             // GSC position rising by 3 or more (worse ranking) is High only when both crawls have

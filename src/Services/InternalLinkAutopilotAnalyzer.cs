@@ -46,7 +46,7 @@ public static class InternalLinkAutopilotAnalyzer
         {
             // Status 0 is treated as a network failure. The TryGetValue filter guarantees the
             // indexer below finds the target.
-            foreach (LinkRecord link in links.Where(l => pageMap.TryGetValue(l.TargetUrl, out CrawlResult? ch) && (ch.StatusCode >= 400 || ch.StatusCode == 0)).Take(500))
+            foreach (LinkRecord link in links.Where(l => pageMap.TryGetValue(l.TargetUrl, out CrawlResult? targetPage) && (targetPage.StatusCode >= 400 || targetPage.StatusCode == 0)).Take(500))
             {
                 CrawlResult target = pageMap[link.TargetUrl];
                 queue.Add(new InternalLinkAutopilotItem
@@ -63,30 +63,30 @@ public static class InternalLinkAutopilotAnalyzer
 
             // An anchor qualifies when it is at least 3 characters after trimming, has 8 or more
             // links and 3 or more distinct targets. Only the 40 most-used anchors are kept.
-            foreach (IGrouping<string, LinkRecord>? targetGroup in links.Where(x => !string.IsNullOrWhiteSpace(x.AnchorText) && x.AnchorText.Trim().Length >= 3)
+            foreach (IGrouping<string, LinkRecord> anchorGroup in links.Where(x => !string.IsNullOrWhiteSpace(x.AnchorText) && x.AnchorText.Trim().Length >= 3)
                 .GroupBy(x => x.AnchorText.Trim(), StringComparer.OrdinalIgnoreCase)
                 .Where(g => g.Select(x => x.TargetUrl).Distinct(StringComparer.OrdinalIgnoreCase).Count() >= 3 && g.Count() >= 8)
                 .OrderByDescending(g => g.Count())
                 .Take(40))
             {
                 // One sample link per distinct target, at most 5 per anchor.
-                foreach (LinkRecord? link in targetGroup.GroupBy(x => x.TargetUrl, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).Take(5))
+                foreach (LinkRecord link in anchorGroup.GroupBy(x => x.TargetUrl, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).Take(5))
                 {
                     queue.Add(new InternalLinkAutopilotItem
                     {
                         SourceUrl = link.SourceUrl,
                         TargetUrl = link.TargetUrl,
                         SuggestedAnchor = link.AnchorText,
-                        Score = Math.Clamp(65 + targetGroup.Count() * 0.5, 65, 88),
+                        Score = Math.Clamp(65 + anchorGroup.Count() * 0.5, 65, 88),
                         Action = "Clarifier l'ancre",
-                        Reason = $"L'ancre « {targetGroup.Key} » pointe vers {targetGroup.Select(x => x.TargetUrl).Distinct(StringComparer.OrdinalIgnoreCase).Count()} cibles différentes ({targetGroup.Count()} liens observés).",
+                        Reason = $"L'ancre « {anchorGroup.Key} » pointe vers {anchorGroup.Select(x => x.TargetUrl).Distinct(StringComparer.OrdinalIgnoreCase).Count()} cibles différentes ({anchorGroup.Count()} liens observés).",
                     });
                 }
             }
 
             // Targets with fewer than 20 anchored links are skipped, because a share over so few
             // links means little.
-            foreach (IGrouping<string, LinkRecord>? targetGroup in links.Where(x => !string.IsNullOrWhiteSpace(x.AnchorText))
+            foreach (IGrouping<string, LinkRecord> targetGroup in links.Where(x => !string.IsNullOrWhiteSpace(x.AnchorText))
                 .GroupBy(x => x.TargetUrl, StringComparer.OrdinalIgnoreCase)
                 .Where(g => g.Count() >= 20)
                 .Take(250))

@@ -9,7 +9,7 @@ public static class PerformanceLabAnalyzer
         // A missing previous crawl gives an empty lookup, so every regression check below is
         // skipped; of URLs that differ only by case, the first one is kept.
         var previous = (previousPages ?? Array.Empty<CrawlResult>()).DistinctBy(x => x.Url, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Url, StringComparer.OrdinalIgnoreCase);
-        var labs = pages
+        return pages
             .Where(x => x.IsHtml && x.StatusCode is >= 200 and < 300)
             .Select(p =>
             {
@@ -61,9 +61,8 @@ public static class PerformanceLabAnalyzer
             .OrderByDescending(x => x.Bottleneck.Contains("régression", StringComparison.OrdinalIgnoreCase))
             .ThenBy(x => x.PerformanceScore < 0 ? 101 : x.PerformanceScore)
             .ThenByDescending(x => x.LcpMs)
+            .Take(2000)
             .ToList();
-
-        return labs.Take(2000).ToList();
     }
 
     /// <summary>

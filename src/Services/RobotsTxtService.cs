@@ -160,9 +160,9 @@ public sealed class RobotsTxtService
         // Substring match: a group for "bot" also applies when the crawler token is "mybot/1.0",
         // and several matching groups are all used.
         var ownGroups = groups.Where(g => g.UserAgents.Any(ua => ua != "*" && token.Contains(ua.ToLowerInvariant()))).ToList();
-        var fallbackGroups = ownGroups.Count > 0 ? ownGroups : groups.Where(g => g.UserAgents.Any(ua => ua == "*")).ToList();
+        var appliedGroups = ownGroups.Count > 0 ? ownGroups : groups.Where(g => g.UserAgents.Any(ua => ua == "*")).ToList();
 
-        _rules.AddRange(fallbackGroups.SelectMany(g => g.Rules));
+        _rules.AddRange(appliedGroups.SelectMany(g => g.Rules));
     }
 
     /// <summary>

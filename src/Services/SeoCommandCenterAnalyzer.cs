@@ -58,20 +58,20 @@ public static class SeoCommandCenterAnalyzer
         var items = new List<SeoCommandItem>();
         void Add(string priority, string category, string title, string impact, Func<CrawlSnapshot, int> selector)
         {
-            var a = selector(current);
+            var currentCount = selector(current);
             // NewCount and ResolvedCount hold only the net change. Going from 5 to 3 gives New 0
             // and Resolved 2, even if some individual URLs changed.
-            var b = previous is null ? 0 : selector(previous);
+            var previousCount = previous is null ? 0 : selector(previous);
             items.Add(new SeoCommandItem
             {
                 Priority = priority,
                 Category = category,
                 Title = title,
                 Impact = impact,
-                AffectedUrls = a,
-                PreviousCount = b,
-                NewCount = Math.Max(0, a - b),
-                ResolvedCount = Math.Max(0, b - a)
+                AffectedUrls = currentCount,
+                PreviousCount = previousCount,
+                NewCount = Math.Max(0, currentCount - previousCount),
+                ResolvedCount = Math.Max(0, previousCount - currentCount)
             });
         }
 

@@ -62,10 +62,9 @@ public static class TechnicalSeoForensicsAnalyzer
 
             if (p.JavaScriptRendered)
             {
-                var js = p;
                 // Absolute value counts words removed by rendering as well as words added, so -250
                 // and +250 both trigger.
-                if (js.TitleChangedByJavaScript || js.H1ChangedByJavaScript || Math.Abs(js.WordsAddedByJavaScript) > 200)
+                if (p.TitleChangedByJavaScript || p.H1ChangedByJavaScript || Math.Abs(p.WordsAddedByJavaScript) > 200)
                 {
                     Add("Medium", "HTML source ≠ DOM rendu", p.JavaScriptDeltaSummary, "Vérifier que le contenu SEO essentiel est disponible sans délai de rendu excessif.");
                 }
