@@ -37,7 +37,7 @@ namespace ALLANIX.SEO.Crawler
             // An empty user agent, or one matching the built-in Crawler/Intelligence 1.x.y(.z)
             // pattern in any case, is replaced by the current default. For example, a stored
             // built-in agent at 1.4.2 becomes 1.9.0. Only custom agents are kept as typed.
-            UserAgentBox.Text = string.IsNullOrWhiteSpace(p.UserAgent) || Regex.IsMatch(p.UserAgent, @"^ALLANIX-SEO-(?:Crawler|Intelligence)/1\.[0-9]+\.[0-9]+(?:\.[0-9]+)? \(\+https://crawler-tool\.example/\)$", RegexOptions.IgnoreCase) ? "ALLANIX-SEO-Intelligence/1.9.0 (+https://crawler-tool.example/)" : p.UserAgent;
+            UserAgentBox.Text = string.IsNullOrWhiteSpace(p.UserAgent) || Regex.IsMatch(p.UserAgent, @"^ALLANIX-SEO-(?:Crawler|Intelligence)/1\.[0-9]+\.[0-9]+(?:\.[0-9]+)? \(\+https://crawler-tool\.example/\)$", RegexOptions.IgnoreCase) ? $"ALLANIX-SEO-Intelligence/{AppConfiguration.AppVersion} (+https://crawler-tool.example/)" : p.UserAgent;
             JavaScriptCheckBox.IsChecked = p.RenderJavaScript;
             // Same rule as the crawl concurrency: the stored value is clamped to 1–8 once
             // configured, and the default is 2 before that.

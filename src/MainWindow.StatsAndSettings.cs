@@ -201,7 +201,7 @@ public partial class MainWindow : Window
             CrawlSubdomains = SubdomainsCheckBox.IsChecked == true,
             IncludePattern = IncludePatternBox.Text?.Trim() ?? string.Empty,
             ExcludePattern = ExcludePatternBox.Text?.Trim() ?? string.Empty,
-            UserAgent = string.IsNullOrWhiteSpace(UserAgentBox.Text) ? "ALLANIX-SEO-Intelligence/1.9.0 (+https://seo-toolbox.example/)" : UserAgentBox.Text.Trim(),
+            UserAgent = string.IsNullOrWhiteSpace(UserAgentBox.Text) ? $"ALLANIX-SEO-Intelligence/{AppConfiguration.AppVersion} (+https://seo-toolbox.example/)" : UserAgentBox.Text.Trim(),
             CrawlMode = mode,
             CrawlProfileName = profile?.Name ?? "STANDARD",
             DiscoverLinks = plan?.DiscoverLinks ?? mode == "Full",

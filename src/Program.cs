@@ -1,5 +1,5 @@
 using Avalonia;
-using ALLANIX.SEO.Crawler;
+using ALLANIX.SEO.Crawler.Services;
 
 namespace ALLANIX.SEO.Crawler;
 
@@ -43,7 +43,7 @@ internal static class Program
             {
                 var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ALLANIX SEO Crawler");
                 Directory.CreateDirectory(folder);
-                File.WriteAllText(Path.Combine(folder, "startup-error.log"), $"ALLANIX SEO Intelligence 1.9.0 startup failure{Environment.NewLine}{DateTimeOffset.Now:O}{Environment.NewLine}{ex}");
+                File.WriteAllText(Path.Combine(folder, "startup-error.log"), $"ALLANIX SEO Intelligence {AppConfiguration.AppVersion} startup failure{Environment.NewLine}{DateTimeOffset.Now:O}{Environment.NewLine}{ex}");
             }
             catch { }
             Environment.ExitCode = 1;

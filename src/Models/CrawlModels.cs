@@ -1,3 +1,4 @@
+using ALLANIX.SEO.Crawler.Services;
 using System.Collections.Generic;
 
 namespace ALLANIX.SEO.Crawler.Models;
@@ -39,7 +40,7 @@ public sealed class CrawlSettings
     public bool   RespectRobotsTxt { get; init; } = true;
     public string IncludePattern { get; init; } = string.Empty;
     public string ExcludePattern { get; init; } = string.Empty;
-    public string UserAgent { get; init; } = "ALLANIX-SEO-Intelligence/1.9.0 (+https://crawler-tool.example/)";
+    public string UserAgent { get; init; } = $"ALLANIX-SEO-Intelligence/{AppConfiguration.AppVersion} (+https://crawler-tool.example/)";
     public string CrawlMode { get; init; } = "Full";
     public string CrawlProfileName { get; init; } = "STANDARD";
     public bool   DiscoverLinks { get; init; } = true;

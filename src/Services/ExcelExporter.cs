@@ -92,7 +92,7 @@ public static class ExcelExporter
             ("Trafic non indexable", results.Count(r => !r.Indexable && (r.GscClicks > 0 || r.Ga4Sessions > 0))),
             ("Performance PSI < 50", results.Count(r => r.PageSpeedAnalyzed && r.PageSpeedPerformanceScore is >= 0 and < 50))
         };
-        ws.Cell(1, 1).Value = "ALLANIX SEO Intelligence 1.9.0"; ws.Cell(1, 1).Style.Font.Bold = true; ws.Cell(1, 1).Style.Font.FontSize = 16;
+        ws.Cell(1, 1).Value = $"ALLANIX SEO Intelligence {AppConfiguration.AppVersion}"; ws.Cell(1, 1).Style.Font.Bold = true; ws.Cell(1, 1).Style.Font.FontSize = 16;
         ws.Cell(3, 1).Value = "Indicateur"; ws.Cell(3, 2).Value = "Valeur";
         int row = 4; foreach (var item in rows) { ws.Cell(row, 1).Value = item.Metric; SetCell(ws.Cell(row, 2), item.Value); row++; }
         FormatTable(ws, 3, 1, row - 1, 2);

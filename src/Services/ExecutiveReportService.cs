@@ -65,7 +65,7 @@ public static class ExecutiveReportService
         var sb = new StringBuilder();
         sb.Append("<!doctype html><html lang='fr'><head><meta charset='utf-8'><title>ALLANIX SEO Executive Report</title>");
         sb.Append("<style>body{font-family:Segoe UI,Arial,sans-serif;color:#182331;background:#f3f6f9;margin:0}.wrap{max-width:1120px;margin:auto;padding:28px}.hero{background:#0f1824;color:#fff;padding:26px;border-radius:18px}.muted{color:#6b7785}.grid{display:grid;grid-template-columns:repeat(4,1fr);gap:12px;margin:16px 0}.card{background:white;border:1px solid #dce4ec;border-radius:12px;padding:14px}.big{font-size:28px;font-weight:700}.section{background:white;border:1px solid #dce4ec;border-radius:14px;padding:18px;margin:14px 0}table{width:100%;border-collapse:collapse;font-size:12px}th,td{padding:8px;border-bottom:1px solid #e7edf2;text-align:left;vertical-align:top}th{background:#f6f8fa}.high{color:#b42318;font-weight:700}.good{color:#087443;font-weight:700}h1,h2,h3{margin:0 0 10px}.footer{font-size:10px;color:#7b8794;margin-top:24px}</style></head><body><div class='wrap'>");
-        sb.Append($"<div class='hero'><div style='font-size:13px;opacity:.8'>ALLANIX SEO INTELLIGENCE 1.9.0</div><h1>{H(c.Project.Name)}</h1><div>{H(c.Project.Domain)} · Rapport généré le {DateTime.Now:dd/MM/yyyy HH:mm}</div></div>");
+        sb.Append($"<div class='hero'><div style='font-size:13px;opacity:.8'>ALLANIX SEO INTELLIGENCE {AppConfiguration.AppVersion}</div><h1>{H(c.Project.Name)}</h1><div>{H(c.Project.Domain)} · Rapport généré le {DateTime.Now:dd/MM/yyyy HH:mm}</div></div>");
         sb.Append("<div class='grid'>");
         // The three-part format always carries an explicit sign. For example, 2.5 prints "+2.5",
         // -1.25 prints "-1.3" and 0 prints "0.0".
@@ -142,7 +142,7 @@ public static class ExecutiveReportService
     {
         using var wb = new XLWorkbook();
         var overview = wb.Worksheets.Add("Executive Summary");
-        overview.Cell("A1").Value = "ALLANIX SEO Intelligence 1.9.0";
+        overview.Cell("A1").Value = $"ALLANIX SEO Intelligence {AppConfiguration.AppVersion}";
         overview.Cell("A1").Style.Font.Bold = true; overview.Cell("A1").Style.Font.FontSize = 18;
         overview.Cell("A2").Value = c.Project.Name; overview.Cell("B2").Value = c.Project.Domain;
         overview.Cell("A4").Value = "Indicateur"; overview.Cell("B4").Value = "Valeur"; overview.Cell("C4").Value = "Évolution / détail";

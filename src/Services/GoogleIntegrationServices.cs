@@ -113,7 +113,7 @@ internal static class GoogleApiHttp
         var token = await credential.GetAccessTokenForRequestAsync(cancellationToken: CancellationToken.None);
         request.RequestUri = Route(request.RequestUri!);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        request.Headers.UserAgent.ParseAdd("ALLANIX-SEO-Intelligence/1.9.0");
+        request.Headers.UserAgent.ParseAdd($"ALLANIX-SEO-Intelligence/{AppConfiguration.AppVersion}");
         using var response = await Client.SendAsync(request, cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode)
