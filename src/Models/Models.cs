@@ -50,7 +50,7 @@ public sealed class KeywordMetricItem
     public bool SerpChecked { get; set; }
 }
 
-/// <summary>Global KPI model for the Keyword Intelligence 3.0 tab.</summary>
+/// <summary>Global KPI model for the keyword intelligence tab (Mots-clés).</summary>
 public sealed class KeywordIntelligenceSummary
 {
     /// <summary>
@@ -72,7 +72,7 @@ public sealed class KeywordIntelligenceSummary
     public int LiveSerpCheckedCount { get; set; }
 }
 
-/// <summary>Scored keyword opportunity shown in the Keyword Intelligence 3.0 grid.</summary>
+/// <summary>Scored keyword opportunity shown in the keyword opportunities grid.</summary>
 public sealed class KeywordOpportunityItem
 {
     public long ImportId { get; set; }
