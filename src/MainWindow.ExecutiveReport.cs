@@ -1,4 +1,3 @@
-#pragma warning disable IDE0008
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
