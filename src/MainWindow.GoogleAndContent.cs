@@ -342,14 +342,14 @@ public partial class MainWindow : Window
         if (_isCrawling) return;
         try
         {
-            var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = "Importer le client OAuth Google Desktop",
                 AllowMultiple = false,
                 FileTypeFilter = new[]
                 {
-                    new Avalonia.Platform.Storage.FilePickerFileType("Client OAuth Google") { Patterns = new[] { "*.json" } },
-                    Avalonia.Platform.Storage.FilePickerFileTypes.All
+                    new FilePickerFileType("Client OAuth Google") { Patterns = new[] { "*.json" } },
+                    FilePickerFileTypes.All
                 }
             });
             if (files.Count == 0) return;

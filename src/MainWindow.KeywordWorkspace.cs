@@ -1,5 +1,6 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Threading;
 using System.IO;
@@ -15,7 +16,7 @@ namespace ALLANIX.SEO.Crawler;
 
 public partial class MainWindow : Window
 {
-    private void SupportAllanixButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void SupportAllanixButton_OnClick(object? sender, RoutedEventArgs e)
     {
         try
         {
@@ -34,7 +35,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OpenReportFolderButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OpenReportFolderButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (_activeProject == null) return;
         // With no folder remembered from an earlier report, the project's default report folder is
@@ -60,7 +61,7 @@ public partial class MainWindow : Window
         await LoadSelectedKeywordWorkspaceAsync();
     }
 
-    private async void CreateKeywordWorkspaceListButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void CreateKeywordWorkspaceListButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (_activeProject == null) return;
         var name = KeywordWorkspaceNewListBox.Text?.Trim() ?? string.Empty;
@@ -87,7 +88,7 @@ public partial class MainWindow : Window
         await LoadSelectedKeywordWorkspaceAsync();
     }
 
-    private async void AddKeywordWorkspaceButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void AddKeywordWorkspaceButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (KeywordWorkspaceListBox.SelectedItem is not KeywordWorkspaceList list) return;
         var keyword = KeywordWorkspaceManualBox.Text?.Trim() ?? string.Empty;
@@ -110,7 +111,7 @@ public partial class MainWindow : Window
         await RefreshKeywordWorkspaceListsAndItemsAsync(list.Id);
     }
 
-    private async void ImportKeywordWorkspaceButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void ImportKeywordWorkspaceButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (_activeProject == null || KeywordWorkspaceListBox.SelectedItem is not KeywordWorkspaceList list) return;
         await EnsureProductIntelligenceLoadedAsync();
@@ -152,7 +153,7 @@ public partial class MainWindow : Window
         SelectWorkspaceIntent(item.Intent);
     }
 
-    private async void SaveKeywordWorkspaceMetadataButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void SaveKeywordWorkspaceMetadataButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (KeywordWorkspaceGrid.SelectedItem is not KeywordWorkspaceItem item) return;
         item.Tags = KeywordWorkspaceTagsBox.Text?.Trim() ?? string.Empty;
@@ -165,7 +166,7 @@ public partial class MainWindow : Window
         await LoadSelectedKeywordWorkspaceAsync();
     }
 
-    private async void ToggleKeywordWorkspaceFavoriteButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void ToggleKeywordWorkspaceFavoriteButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (KeywordWorkspaceGrid.SelectedItem is not KeywordWorkspaceItem item) return;
         // The favourite flag is flipped on the in-memory item before saving. If the save throws,
@@ -175,14 +176,14 @@ public partial class MainWindow : Window
         await LoadSelectedKeywordWorkspaceAsync();
     }
 
-    private async void DeleteKeywordWorkspaceButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void DeleteKeywordWorkspaceButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (KeywordWorkspaceGrid.SelectedItem is not KeywordWorkspaceItem item) return;
         await _projectStore.DeleteKeywordWorkspaceItemAsync(item.Id);
         await RefreshKeywordWorkspaceListsAndItemsAsync(item.ListId);
     }
 
-    private void KeywordWorkspaceToOptimizerButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void KeywordWorkspaceToOptimizerButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (KeywordWorkspaceGrid.SelectedItem is not KeywordWorkspaceItem item) return;
         if (!string.IsNullOrWhiteSpace(item.Url)) ContentOptimizerUrlBox.Text = item.Url;
@@ -190,7 +191,7 @@ public partial class MainWindow : Window
         ContentOptimizerStatusText.Text = string.IsNullOrWhiteSpace(item.Url) ? $"Mot-clé « {item.Keyword} » sélectionné · choisissez une URL cible crawlée." : $"Mot-clé « {item.Keyword} » · URL cible préremplie.";
     }
 
-    private async void KeywordWorkspaceToPlannerButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void KeywordWorkspaceToPlannerButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (_activeProject == null || KeywordWorkspaceGrid.SelectedItem is not KeywordWorkspaceItem item) return;
         var plan = new ContentPlanItem
@@ -262,7 +263,7 @@ public partial class MainWindow : Window
         return normalized.EndsWith('?') || new[] { "comment ", "pourquoi ", "quel ", "quelle ", "quels ", "quelles ", "où ", "ou ", "quand ", "combien ", "how ", "why ", "what ", "when ", "where " }.Any(normalized.StartsWith);
     }
 
-    private async void GenerateContentPlanButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void GenerateContentPlanButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (_activeProject is null)
         {
@@ -369,7 +370,7 @@ public partial class MainWindow : Window
         ContentPlanDateBox.Text = item.PlannedDate?.ToString("yyyy-MM-dd") ?? string.Empty;
     }
 
-    private async void UpdateContentPlanStateButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void UpdateContentPlanStateButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (ContentPlanGrid.SelectedItem is not ContentPlanItem item) return;
         var status = ComboValue(ContentPlanStatusBox, item.Status);
@@ -382,7 +383,7 @@ public partial class MainWindow : Window
         await ReloadContentPlanAsync();
     }
 
-    private void OpenContentPlanOptimizerButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OpenContentPlanOptimizerButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (ContentPlanGrid.SelectedItem is not ContentPlanItem item) return;
         if (!string.IsNullOrWhiteSpace(item.TargetUrl)) ContentOptimizerUrlBox.Text = item.TargetUrl;

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -195,7 +196,7 @@ public partial class MainWindow
             $"{_results.Count:N0} URL(s) · {html:N0} pages HTML 2xx · {edges:N0} liens internes · {weak:N0} pages faibles";
     }
 
-    private static void BuildBarPanel(StackPanel panel, System.Collections.Generic.IReadOnlyList<DistributionItem> items)
+    private static void BuildBarPanel(StackPanel panel, IReadOnlyList<DistributionItem> items)
     {
         panel.Children.Clear();
 
@@ -218,7 +219,7 @@ public partial class MainWindow
                 FontSize = 11,
                 Foreground = new SolidColorBrush(Color.Parse("#B8C5D2")),
                 VerticalAlignment = VerticalAlignment.Center,
-                TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis
+                TextTrimming = TextTrimming.CharacterEllipsis
             };
 
             var progress = new ProgressBar
@@ -237,7 +238,7 @@ public partial class MainWindow
                 Width = 42,
                 FontSize = 11,
                 Foreground = new SolidColorBrush(Color.Parse("#E7EEF5")),
-                TextAlignment = Avalonia.Media.TextAlignment.Right,
+                TextAlignment = TextAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Center
             };
 
@@ -299,7 +300,7 @@ public partial class MainWindow
                 if (!byUrl.TryGetValue(toUrl, out var to))
                     continue;
 
-                var line = new Avalonia.Controls.Shapes.Line
+                var line = new Line
                 {
                     StartPoint = new Point(from.X, from.Y),
                     EndPoint = new Point(to.X, to.Y),
@@ -327,7 +328,7 @@ public partial class MainWindow
         {
             var page = item.Page;
 
-            var ellipse = new Avalonia.Controls.Shapes.Ellipse
+            var ellipse = new Ellipse
             {
                 Width = item.Radius * 2,
                 Height = item.Radius * 2,
@@ -364,7 +365,7 @@ public partial class MainWindow
                     FontSize = 9,
                     Foreground = new SolidColorBrush(Color.Parse("#AEBCCC")),
                     MaxWidth = 150,
-                    TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
+                    TextTrimming = TextTrimming.CharacterEllipsis,
                     IsHitTestVisible = false
                 };
 
@@ -391,7 +392,7 @@ public partial class MainWindow
 
         // Axes sit at a fixed 54 px left margin and 42 px above the bottom; the scatter points
         // from BuildPageRankScatter are expected to use the same plot area.
-        PageRankScatterCanvas.Children.Add(new Avalonia.Controls.Shapes.Line
+        PageRankScatterCanvas.Children.Add(new Line
         {
             StartPoint = new Point(54, 24),
             EndPoint = new Point(54, height - 42),
@@ -399,7 +400,7 @@ public partial class MainWindow
             StrokeThickness = 1
         });
 
-        PageRankScatterCanvas.Children.Add(new Avalonia.Controls.Shapes.Line
+        PageRankScatterCanvas.Children.Add(new Line
         {
             StartPoint = new Point(54, height - 42),
             EndPoint = new Point(width - 24, height - 42),
@@ -438,9 +439,9 @@ public partial class MainWindow
             var page = item.Page;
             // Radius grows linearly from 3.5 to 8 px with authority clamped to 0–100. Example:
             // authority 50 gives 3.5 + 2.25 = 5.75 px.
-            var radius = 3.5 + (System.Math.Clamp(page.AuthorityScore, 0d, 100d) / 100.0 * 4.5);
+            var radius = 3.5 + (Math.Clamp(page.AuthorityScore, 0d, 100d) / 100.0 * 4.5);
 
-            var ellipse = new Avalonia.Controls.Shapes.Ellipse
+            var ellipse = new Ellipse
             {
                 Width = radius * 2,
                 Height = radius * 2,

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using ALLANIX.SEO.Crawler.Models;
 using ALLANIX.SEO.Crawler.Services;
 using System;
@@ -279,7 +280,7 @@ public partial class MainWindow
             : "Activez une planification quotidienne ou hebdomadaire. Les contrôles sont conservés localement dans Project Intelligence.";
     }
 
-    private async void SaveScheduleButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void SaveScheduleButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (_activeProject is null)
         {
@@ -297,7 +298,7 @@ public partial class MainWindow
             : "Planification enregistrée mais désactivée.";
     }
 
-    private async void DisableScheduleButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void DisableScheduleButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (_activeProject is null)
         {
@@ -316,7 +317,7 @@ public partial class MainWindow
         StatusText.Text = "Planification désactivée pour ce projet.";
     }
 
-    private async void RefreshMonitoringButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void RefreshMonitoringButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (_activeProject is not null)
         {
@@ -324,7 +325,7 @@ public partial class MainWindow
         }
     }
 
-    private async void AcknowledgeAlertsButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void AcknowledgeAlertsButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (_activeProject is null)
         {
@@ -336,7 +337,7 @@ public partial class MainWindow
         StatusText.Text = "Alertes du projet marquées comme lues.";
     }
 
-    private async void RunScheduleNowButton_OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void RunScheduleNowButton_OnClick(object? sender, RoutedEventArgs e)
     {
         if (_activeProject is null || _isCrawling)
         {

@@ -1,4 +1,5 @@
 using ALLANIX.SEO.Crawler.Models;
+using System.Data.Common;
 using Microsoft.Data.Sqlite;
 
 namespace ALLANIX.SEO.Crawler.Services;
@@ -385,24 +386,24 @@ public static class SessionLoader
     /// Every helper returns its fallback when the column is absent or the value is NULL, and
     /// converts the raw value so integer, real or text storage all read.
     /// </summary>
-    private static string S(System.Data.Common.DbDataReader r, IReadOnlyDictionary<string, int> c, string name, string fallback = "") =>
+    private static string S(DbDataReader r, IReadOnlyDictionary<string, int> c, string name, string fallback = "") =>
         c.TryGetValue(name, out var i) && !r.IsDBNull(i) ? Convert.ToString(r.GetValue(i)) ?? fallback : fallback;
     /// <summary>
     /// Unlike S, this returns null for a missing or NULL value, so "no redirect" stays distinct
     /// from an empty location.
     /// </summary>
-    private static string? NullString(System.Data.Common.DbDataReader r, IReadOnlyDictionary<string, int> c, string name) =>
+    private static string? NullString(DbDataReader r, IReadOnlyDictionary<string, int> c, string name) =>
         c.TryGetValue(name, out var i) && !r.IsDBNull(i) ? Convert.ToString(r.GetValue(i)) : null;
-    private static int I(System.Data.Common.DbDataReader r, IReadOnlyDictionary<string, int> c, string name, int fallback = 0) =>
+    private static int I(DbDataReader r, IReadOnlyDictionary<string, int> c, string name, int fallback = 0) =>
         c.TryGetValue(name, out var i) && !r.IsDBNull(i) ? Convert.ToInt32(r.GetValue(i)) : fallback;
-    private static long L(System.Data.Common.DbDataReader r, IReadOnlyDictionary<string, int> c, string name, long fallback = 0) =>
+    private static long L(DbDataReader r, IReadOnlyDictionary<string, int> c, string name, long fallback = 0) =>
         c.TryGetValue(name, out var i) && !r.IsDBNull(i) ? Convert.ToInt64(r.GetValue(i)) : fallback;
-    private static double D(System.Data.Common.DbDataReader r, IReadOnlyDictionary<string, int> c, string name, double fallback = 0) =>
+    private static double D(DbDataReader r, IReadOnlyDictionary<string, int> c, string name, double fallback = 0) =>
         c.TryGetValue(name, out var i) && !r.IsDBNull(i) ? Convert.ToDouble(r.GetValue(i)) : fallback;
     /// <summary>
     /// Any nonzero integer counts as true; a missing or NULL column reads as false.
     /// </summary>
-    private static bool B(System.Data.Common.DbDataReader r, IReadOnlyDictionary<string, int> c, string name) => I(r, c, name) != 0;
-    private static DateTimeOffset Date(System.Data.Common.DbDataReader r, IReadOnlyDictionary<string, int> c, string name) =>
+    private static bool B(DbDataReader r, IReadOnlyDictionary<string, int> c, string name) => I(r, c, name) != 0;
+    private static DateTimeOffset Date(DbDataReader r, IReadOnlyDictionary<string, int> c, string name) =>
         DateTimeOffset.TryParse(S(r, c, name), out var value) ? value : DateTimeOffset.MinValue;
 }
