@@ -285,7 +285,7 @@ public partial class MainWindow
         // ProcessPath can be null, in which case an empty path is passed on to the installer.
         var exePath = Environment.ProcessPath ?? string.Empty;
         var result = await WindowsTaskSchedulerService.InstallOrUpdateAsync(_activeProject.Id, schedule, exePath);
-        WindowsTaskStatusText.Text = "Tâche Windows : " + result.Item2;
+        WindowsTaskStatusText.Text = "Tâche Windows : " + result.Message;
     }
 
     private async void RemoveWindowsTaskButton_OnClick(object? sender, RoutedEventArgs e)
@@ -293,7 +293,7 @@ public partial class MainWindow
         if (_activeProject == null)
             return;
         var result = await WindowsTaskSchedulerService.RemoveAsync(_activeProject.Id);
-        WindowsTaskStatusText.Text = "Tâche Windows : " + result.Item2;
+        WindowsTaskStatusText.Text = "Tâche Windows : " + result.Message;
     }
 
     private async void MainTabs_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
