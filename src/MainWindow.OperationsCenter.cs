@@ -171,8 +171,8 @@ public partial class MainWindow
             var end = DateOnly.FromDateTime(DateTime.Today.AddDays(-1));
             async Task<(int days,double clicks,double impressions,double ctr,double position)> SumAsync(int days)
             {
-                // Each period builds its own service instance, because the three queries run at
-                // the same time through Task.WhenAll.
+                // Each period checks the credential and sends its own query, because the three
+                // queries run at the same time through Task.WhenAll.
                 var credential = RequireGoogleCredential(_googleCredential);
                 var rows = await SearchConsoleApiClient.QueryAsync(credential,property,end.AddDays(-(days-1)),end,["date"],10000);
                 double clicks=rows.Sum(r=>r.Clicks),imp=rows.Sum(r=>r.Impressions);
