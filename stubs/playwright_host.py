@@ -23,12 +23,14 @@ from standin import Handler, serve
 
 
 def launcher_path(archive):
-    """The launcher's path inside the archive, or None for an archive this host cannot stand in for."""
+    """The launcher's path inside the archive, or None for an archive this host cannot stand in for.
+
+    Both ffmpeg-linux.zip (x64) and ffmpeg-linux-arm64.zip hold the executable as ffmpeg-linux."""
     stem = archive[:-len(".zip")]
     match = re.fullmatch(r"(chrome|chrome-headless-shell)-linux(64|-arm64)", stem)
     if match:
         return f"{stem}/{match.group(1)}"
-    return stem if stem == "ffmpeg-linux" else None
+    return "ffmpeg-linux" if stem in ("ffmpeg-linux", "ffmpeg-linux-arm64") else None
 
 
 class HandlerImpl(Handler):
